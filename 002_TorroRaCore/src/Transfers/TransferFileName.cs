@@ -1,0 +1,48 @@
+/*
+ * Turns a user-supplied name into one usable as a file name on disk, falling back to a generated
+ * name when nothing usable remains.
+ */
+using TorroRa.Core.Model;
+
+namespace TorroRa.Core.Transfers;
+
+public static class TransferFileName
+{
+    private static readonly HashSet<string> ReservedBaseNames = new(
+        ["CON", "PRN", "AUX", "NUL", "CLOCK$",
+            .. Enumerable.Range(1, 9).Select(i => $"COM{i}"),
+            .. Enumerable.Range(1, 9).Select(i => $"LPT{i}")],
+        StringComparer.OrdinalIgnoreCase);
+
+    // Accents, CJK and emoji are kept; this only replaces the characters that are unsafe in a file name.
+    public static string Sanitize(string filename)
+    {
+        ArgumentNullException.ThrowIfNull(filename);
+        var invalid = Path.GetInvalidFileNameChars().ToHashSet();
+        // Characters the platform forbids and control characters below 0x20 become underscores.
+        // Trailing spaces and dots are then trimmed, so a name like ". ." ends up empty.
+        var result = new string(filename.Select(ch => invalid.Contains(ch) || ch < 0x20 ? '_' : ch).ToArray()).TrimEnd(' ', '.');
+        if (result.Length == 0) return string.Empty;
+        var extension = Path.GetExtension(result);
+        var baseName = Path.GetFileNameWithoutExtension(result);
+        // Only the part before the last dot is checked: "con.txt" becomes "con_.txt", while
+        // "con.tar.gz" is left as is.
+        if (ReservedBaseNames.Contains(baseName))
+            result = baseName + "_" + extension;
+        return result;
+    }
+
+    // Empty filenames, or ones that sanitize away entirely, fall back to a timestamped name.
+    public static string SanitizeOrDefault(string? filename, ItemType type)
+    {
+        if (!string.IsNullOrWhiteSpace(filename))
+        {
+            var sanitized = Sanitize(filename);
+            if (sanitized.Length > 0) return sanitized;
+        }
+        // Images get .png and every other type gets .bin; the timestamp uses local time to the
+        // second.
+        var extension = type == ItemType.Image ? ".png" : ".bin";
+        return $"torrora-{DateTime.Now:yyyyMMdd-HHmmss}{extension}";
+    }
+}
