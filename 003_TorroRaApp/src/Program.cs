@@ -9,6 +9,7 @@ namespace TorroRa.App;
 internal enum ClipboardReadStatus
 {
     Content,
+    Success = Content,
     Empty,
     Excluded,
     Unavailable,

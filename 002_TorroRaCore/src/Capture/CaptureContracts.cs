@@ -9,8 +9,10 @@ public sealed record CaptureContext(
     byte[] ItemKey,
     string DeviceSecret,
     State.Settings Settings,
-    long? MaximumItemBytes = null)
+    long? maximumBytesOverride = null)
 {
+    public long? MaximumItemBytes { get; } = maximumBytesOverride;
+
     /// <summary>The byte ceiling actually enforced for this capture.</summary>
     public long EffectiveMaxBytes => MaximumItemBytes ?? Settings.EffectiveMaxBytes();
 }

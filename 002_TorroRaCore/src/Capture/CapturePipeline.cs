@@ -95,7 +95,7 @@ public sealed partial class CapturePipeline
         TimeProvider? timeProvider = null,
         IFileThumbnailProvider? fileThumbnailProvider = null,
         Func<IChunkedRelayApi, Transfers.ChunkedFileUploader>? chunkedUploaderFactory = null,
-        Transfers.IChunkedUploadSessionStore? uploadSessions = null)
+        Transfers.IChunkedUploadSessionStore? chunkedUploadSessionStore = null)
     {
         _api = api;
         _dedup = dedup;
@@ -106,7 +106,7 @@ public sealed partial class CapturePipeline
         _selfWrittenSuppressor = selfWrittenSuppressor;
         _contextProvider = contextProvider;
         _time = timeProvider ?? TimeProvider.System;
-        _uploadSessions = uploadSessions;
+        _uploadSessions = chunkedUploadSessionStore;
         // The default lambda reads _uploadSessions when invoked, so it passes the store assigned
         // on the line above.
         _chunkedUploaderFactory = chunkedUploaderFactory

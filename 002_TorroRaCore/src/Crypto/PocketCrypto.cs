@@ -48,7 +48,22 @@ public static class PocketCrypto
         // token as well as matching key pairs to reach the same key.
         var salt = SHA256.HashData(Encoding.UTF8.GetBytes(pairingToken));
         var info = Encoding.UTF8.GetBytes(ItemKeyInfo);
-        return HKDF.DeriveKey(HashAlgorithmName.SHA256, sharedSecret, ItemKeySize, salt, info);
+        return HkdfSha256(sharedSecret, ItemKeySize, salt, info);
+    }
+
+    /// <summary>HKDF-SHA256 (RFC 5869), which .NET Framework does not have: extract, then expand.</summary>
+    private static byte[] HkdfSha256(byte[] inputKey, int length, byte[] salt, byte[] info)
+    {
+        using var extract = new HMACSHA256(salt);
+        using var expand = new HMACSHA256(extract.ComputeHash(inputKey));
+        var output = new byte[length];
+        var block = Array.Empty<byte>();
+        for (var (offset, counter) = (0, (byte)1); offset < length; offset += block.Length, counter++)
+        {
+            block = expand.ComputeHash([.. block, .. info, counter]);
+            Buffer.BlockCopy(block, 0, output, offset, Math.Min(block.Length, length - offset));
+        }
+        return output;
     }
 
     public static byte[] DeriveKeyEnvelopeWrapKey(byte[] ownPrivateKey, byte[] peerPublicKey, string pairingToken)
@@ -57,7 +72,7 @@ public static class PocketCrypto
         var salt = SHA256.HashData(Encoding.UTF8.GetBytes(pairingToken));
         // Only this info string separates the wrap key from the item key derived in DeriveItemKey.
         var info = Encoding.UTF8.GetBytes(KeyEnvelopeInfo);
-        return HKDF.DeriveKey(HashAlgorithmName.SHA256, sharedSecret, ItemKeySize, salt, info);
+        return HkdfSha256(sharedSecret, ItemKeySize, salt, info);
     }
 
     public static byte[] UnwrapKeyEnvelope(string keyEnvelopeB64, byte[] ownPrivateKey, byte[] peerPublicKey, string pairingToken)
@@ -87,8 +102,8 @@ public static class PocketCrypto
             throw new CryptographicException($"Key envelope must be exactly {KeyEnvelopeWireSize} bytes.");
         }
 
-        var nonce = wire[..KeyEnvelopeNonceSize];
-        var ciphertext = wire[KeyEnvelopeNonceSize..];
+        var nonce = wire.AsSpan(0, KeyEnvelopeNonceSize).ToArray();
+        var ciphertext = wire.AsSpan(KeyEnvelopeNonceSize).ToArray();
         var wrapKey = DeriveKeyEnvelopeWrapKey(ownPrivateKey, peerPublicKey, pairingToken);
         var plaintext = new byte[ItemKeySize];
         // The pairing token is also bound as additional data, so an envelope opens only under the
@@ -151,8 +166,8 @@ public static class PocketCrypto
         // 40 bytes is the smallest valid blob: a nonce and a tag around an empty plaintext.
         if (combined.Length < KeyEnvelopeNonceSize + KeyEnvelopeTagSize)
             throw new CryptographicException("Wire blob too short.");
-        var nonce = combined[..KeyEnvelopeNonceSize];
-        var ciphertext = combined[KeyEnvelopeNonceSize..];
+        var nonce = combined.AsSpan(0, KeyEnvelopeNonceSize).ToArray();
+        var ciphertext = combined.AsSpan(KeyEnvelopeNonceSize).ToArray();
         return Decrypt(nonce, ciphertext, itemKey, itemId);
     }
 

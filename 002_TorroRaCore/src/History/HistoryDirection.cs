@@ -9,6 +9,7 @@ public enum HistoryDirection
 {
     Received,
     Sent,
+    Outgoing = Sent,
 }
 
 public static class HistoryDirectionExtensions

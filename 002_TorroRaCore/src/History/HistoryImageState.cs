@@ -24,6 +24,9 @@ public enum HistoryImageState
     None,
     Stored,
     TooLarge,
+    Oversize = TooLarge,
+    InDatabase = Stored,
+    Present = Stored,
 }
 
 public static class HistoryImageStateExtensions

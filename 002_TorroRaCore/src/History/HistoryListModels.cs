@@ -15,6 +15,7 @@ public sealed record HistoryListItem(
     string? FilePath,
     string? TextSnippet,
     bool HasText,
+    bool HasThumbnail,
     byte[]? ThumbnailJpeg,
     HistoryImageState ImageState)
 {

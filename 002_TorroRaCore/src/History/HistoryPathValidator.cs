@@ -158,7 +158,7 @@ public static class HistoryPathValidator
             // An absolute path on another volume is outside any root by definition; rejecting it here
             // keeps that distinct from an unresolvable path.
             if (canonicalRoot is not null
-                && Path.IsPathFullyQualified(storedPath)
+                && Path.IsPathRooted(storedPath)
                 && !string.Equals(Path.GetPathRoot(storedPath), Path.GetPathRoot(canonicalRoot), StringComparison.OrdinalIgnoreCase))
             {
                 rejection = HistoryPathRejection.OutsideRoot;

@@ -10,25 +10,7 @@ public enum HistoryFilter { All, Received, Sent }
 
 public enum HistoryCopyKind { None, Text, File, Image }
 
-public enum HistoryDirection { Received, Sent }
-
-public enum HistoryAccess { Unknown, Locked, Unlocked }
-
-public enum HistoryImageState { None, Stored, TooLarge }
-
-/// <summary>
-/// Gives the reasons a stored file path can be refused, with None listed first as the default.
-/// </summary>
-public enum HistoryPathRejection
-{
-    None,
-    Empty,
-    OutsideRoot,
-    NotPlainFile,
-    Missing,
-    ReparsePoint,
-    Invalid,
-}
+public enum HistoryAccess { Unknown, Locked, Unlocked, Pending }
 
 public interface IHistoryStore
 {

@@ -711,6 +711,7 @@ public sealed class SqliteHistoryStore : IHistoryStore, IDisposable
             TextSnippet: textPlain == null
                 ? null
                 : HistoryRetention.Snippet(Encoding.UTF8.GetString(textPlain)),
+            HasText: textPlain != null,
             HasThumbnail: thumbnailCipher != null,
             ThumbnailJpeg: thumbnailCipher == null ? null : Unprotect(thumbnailCipher),
             ImageState: HistoryImageStateExtensions.FromWire(reader.IsDBNull(11) ? null : reader.GetString(11)));

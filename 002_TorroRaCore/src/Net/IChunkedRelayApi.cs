@@ -17,6 +17,10 @@ public interface IChunkedRelayApi
     /// </summary>
     Task UploadItemChunkAsync(string itemId, int index, Stream encryptedBody, long contentLength, string uploadSessionId, string deviceSecret, CancellationToken ct);
 
+    Task<UploadStateSnapshot> GetUploadStateAsync(
+        string itemId, string uploadSessionId, string deviceSecret, CancellationToken ct,
+        IReadOnlyCollection<int>? presignIndexes = null);
+
     Task<CreateItemResponse> FinishChunkedUploadAsync(string itemId, string uploadSessionId, string deviceSecret, CancellationToken ct);
 
     Task DownloadItemChunkAsync(string itemId, int index, Stream destination, string deviceSecret, CancellationToken ct);

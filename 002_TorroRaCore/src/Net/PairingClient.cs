@@ -60,7 +60,7 @@ public sealed class PairingClient(IRelayApi api)
 			}
 
 			// The wait runs on the supplied TimeProvider, and cancelling during it throws.
-			await Task.Delay(pollInterval, time, ct);
+			await time.Delay(pollInterval, ct);
 		}
 
 		throw new OperationCanceledException(ct);

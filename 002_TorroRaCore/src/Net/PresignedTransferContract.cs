@@ -42,7 +42,15 @@ public sealed record UploadStateSnapshot(
     IReadOnlyCollection<int> ConfirmedChunks,
     IReadOnlyDictionary<int, PresignedChunkTarget> Targets,
     IReadOnlyCollection<int> MissingChunks,
-    IReadOnlyCollection<int> UnregisteredChunks)
+    IReadOnlyCollection<int> UnregisteredChunks,
+    string? ItemId = null,
+    string? UploadSessionId = null,
+    long? TotalSizeBytes = null,
+    int? ChunkCount = null,
+    int? ChunkPlaintextBytes = null,
+    int? ChunkVersion = null,
+    string? Kind = null,
+    string? Filename = null)
 {
     /// <summary>
     /// Missing chunks that are not listed as unregistered.
@@ -174,8 +182,25 @@ public static class PresignedTransferContract
             ReadIndexes(root, ConfirmedFields),
             ReadTargets(root),
             ReadIndexes(root, MissingFields),
-            ReadIndexes(root, UnregisteredFields));
+            ReadIndexes(root, UnregisteredFields),
+            ReadString(root, "item_id"),
+            ReadString(root, "upload_session_id"),
+            ReadNumber(root, "total_size_bytes"),
+            (int?)ReadNumber(root, "chunk_count"),
+            (int?)ReadNumber(root, "chunk_plaintext_bytes"),
+            (int?)ReadNumber(root, "chunk_version"),
+            ReadString(root, "kind") ?? ReadString(root, "type"),
+            ReadString(root, "filename"));
     }
+
+    /// <summary>The session's identity fields; a missing or wrongly typed field reads as null.</summary>
+    private static string? ReadString(JsonElement root, string name) =>
+        TryGet(root, [name], out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+
+    private static long? ReadNumber(JsonElement root, string name) =>
+        TryGet(root, [name], out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number)
+            ? number
+            : null;
 
     private static IReadOnlyCollection<int> ReadConfirmed(JsonElement root)
     {

@@ -29,5 +29,7 @@ public enum PresignedPutResult
 {
     Stored,
     AlreadyStored,
+    Written = Stored,
+    AlreadyPresent = AlreadyStored,
     Expired,
 }

@@ -9,4 +9,8 @@ public enum CaptureOutcomeOrigin
     PassiveClipboard,
     ExplicitUser,
     Retry,
+    Automatic = PassiveClipboard,
+    ExplicitUserGesture = ExplicitUser,
+    AutomaticRetry = Retry,
+    Test,
 }

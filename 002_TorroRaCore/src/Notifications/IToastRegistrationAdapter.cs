@@ -9,6 +9,7 @@ public enum ToastIdentityMode
 {
     ClassicUnpackaged,
     Packaged,
+    AppUserModelId = Packaged,
 }
 
 /// <summary>

@@ -9,6 +9,7 @@ public enum NotificationSeverity
     Info,
     Warning,
     Error,
+    Failure = Error,
 }
 
 public enum NotificationDelivery

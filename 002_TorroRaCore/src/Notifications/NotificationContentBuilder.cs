@@ -107,12 +107,12 @@ public static class NotificationContentBuilder
     }
 
     /// <summary>Toast shown on app startup. Paired and unpaired copy so the user immediately sees what to do next if TorroRa is not ready yet.</summary>
-    public static NotificationContent StartupReady(bool isPaired, PhoneDisplayText phoneText)
+    public static NotificationContent StartupReady(bool paired, PhoneDisplayText phoneText)
     {
         ArgumentNullException.ThrowIfNull(phoneText);
-        // Only the paired text uses the display name. phoneText is still required when isPaired is
+        // Only the paired text uses the display name. phoneText is still required when paired is
         // false.
-        var body = isPaired
+        var body = paired
             ? $"Paired with {phoneText.DisplayName}. Ready to receive."
             : "Not paired yet. Right-click the tray icon to pair.";
 

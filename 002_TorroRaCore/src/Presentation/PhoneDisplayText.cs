@@ -47,11 +47,11 @@ public sealed class PhoneDisplayText
     public string PairMenuText(bool isPaired)
         => isPaired ? "Pair with a different phone" : "Pair with a phone";
 
-    public string TrayTooltip(bool isPaired, bool isConnected)
+    public string TrayTooltip(bool isPaired, bool connected)
     {
         // A paired phone that is not connected shows a reconnecting message; every other
         // combination uses the pairing status.
-        string status = isPaired && !isConnected
+        string status = isPaired && !connected
             ? "Reconnecting to " + DisplayName
             : PairingStatus(isPaired);
         // A 64-character name gives "Reconnecting to " plus 64, which is 80 characters, so it is

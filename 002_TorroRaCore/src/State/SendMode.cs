@@ -9,4 +9,6 @@ public enum SendMode
     DoubleCopy,
     Everything,
     Off,
+    AllCopies = Everything,
+    SendEveryCopy = Everything,
 }

@@ -83,7 +83,7 @@ public sealed class Settings
     /// The limit this device honours now: the personal limit when the account's is unknown,
     /// the account's while it follows the plan, and otherwise the smaller of the two.
     /// </summary>
-    public long EffectiveMaxBytes(AccountPlanCache? account)
+    public long EffectiveMaxBytes(AccountPlanCache? account = null)
     {
         long personal = PersonalMaxBytes;
         // An unknown account or a non-positive account limit such as 0 falls back to the personal

@@ -90,13 +90,14 @@ public sealed class ChunkedFileReceiver
 
         try
         {
-            // CreateNew throws if the partial path already exists. Writes use RandomAccess with
-            // explicit offsets, so the parallel tasks never share a stream position.
-            using (var handle = File.OpenHandle(
+            // CreateNew throws if the partial path already exists. Each write seeks to its explicit
+            // offset under a lock, so the parallel tasks never share a stream position.
+            using (var handle = new FileStream(
                 partial,
                 FileMode.CreateNew,
                 FileAccess.Write,
                 FileShare.None,
+                4096,
                 FileOptions.Asynchronous))
             {
                 await Parallel.ForEachAsync(
@@ -111,7 +112,7 @@ public sealed class ChunkedFileReceiver
                         // The buffer is capped at the expected length. A longer body throws while
                         // downloading, and a shorter one fails the exact-length check below.
                         var expectedWireLength = ChunkedTransferProtocol.GetWireLength(totalSizeBytes, chunkCount, index);
-                        await using var encrypted = new LengthLimitedMemoryStream(expectedWireLength);
+                        using var encrypted = new LengthLimitedMemoryStream(expectedWireLength);
                         await DownloadChunkAsync(item.ItemId, index, encrypted, deviceSecret, token).ConfigureAwait(false);
                         if (encrypted.Length != expectedWireLength)
                         {
@@ -128,7 +129,11 @@ public sealed class ChunkedFileReceiver
                         // Chunks are laid out at a fixed stride of 8388608 bytes, so chunk 2 lands
                         // at offset 16777216 no matter which order the downloads finish in.
                         var plaintextOffset = index * 8388608L;
-                        await RandomAccess.WriteAsync(handle, plaintext, plaintextOffset, token).ConfigureAwait(false);
+                        lock (handle)
+                        {
+                            handle.Position = plaintextOffset;
+                            handle.Write(plaintext, 0, plaintext.Length);
+                        }
                         // Tasks finish in any order, so progress reflects bytes completed so far,
                         // not the highest index done. The lock keeps the two counters and each
                         // report consistent with each other.
@@ -148,14 +153,14 @@ public sealed class ChunkedFileReceiver
                 // or run past the declared total even when every chunk succeeded.
                 if (completedChunks != chunkCount
                     || written != totalSizeBytes
-                    || RandomAccess.GetLength(handle) != totalSizeBytes)
+                    || handle.Length != totalSizeBytes)
                 {
                     throw new InvalidDataException("Downloaded chunks do not complete the declared file.");
                 }
 
                 // Flushes while the handle is still open, so data is on disk before the using
                 // block closes it and the rename happens.
-                RandomAccess.FlushToDisk(handle);
+                handle.Flush(true);
             }
 
             // Runs after the handle is disposed. File.Move without overwrite throws if the
@@ -233,11 +238,13 @@ public sealed class ChunkedFileReceiver
             base.Write(buffer, offset, count);
         }
 
+#if NETCOREAPP
         public override void Write(ReadOnlySpan<byte> buffer)
         {
             EnsureCapacity(buffer.Length);
             base.Write(buffer);
         }
+#endif
 
         public override Task WriteAsync(
             byte[] buffer, int offset, int count, CancellationToken cancellationToken)
@@ -246,12 +253,14 @@ public sealed class ChunkedFileReceiver
             return base.WriteAsync(buffer, offset, count, cancellationToken);
         }
 
+#if NETCOREAPP
         public override ValueTask WriteAsync(
             ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
         {
             EnsureCapacity(buffer.Length);
             return base.WriteAsync(buffer, cancellationToken);
         }
+#endif
 
         private void EnsureCapacity(int additionalBytes)
         {

@@ -68,8 +68,8 @@ public static class ChunkedTransferProtocol
         // Only the final piece's data carries the count and total, e.g. "id:2:final:3:20971520"
         // versus "id:0"; invariant culture keeps the digits the same on every device.
         var aad = index == chunkCount - 1
-            ? string.Create(CultureInfo.InvariantCulture, $"{itemId}:{index}:final:{chunkCount}:{totalSizeBytes}")
-            : string.Create(CultureInfo.InvariantCulture, $"{itemId}:{index}");
+            ? FormattableString.Invariant($"{itemId}:{index}:final:{chunkCount}:{totalSizeBytes}")
+            : FormattableString.Invariant($"{itemId}:{index}");
         return Encoding.UTF8.GetBytes(aad);
     }
 
