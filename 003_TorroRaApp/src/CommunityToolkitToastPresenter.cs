@@ -443,7 +443,7 @@ public sealed class CommunityToolkitToastPresenter : IToastPlatformAdapter
             HistoryPathRejection rejection = default;
             // Only pass or fail and the full path are used here. The specific rejection is thrown
             // away.
-            return HistoryPathValidator.TryCheckPath(path, dropDirectory, ref fullPath, ref rejection);
+            return HistoryPathValidator.TryCheckPath(path, dropDirectory, out fullPath, out rejection);
         }
         catch
         {
@@ -570,8 +570,8 @@ public sealed class CommunityToolkitToastPresenter : IToastPlatformAdapter
                 dropDirectory,
                 fileExists,
                 getAttributes,
-                ref path,
-                ref rejection);
+                out path,
+                out rejection);
             // Each validator rejection maps to the decline reason of the same meaning. Any value
             // not listed becomes BadArguments.
             reason = rejection switch

@@ -123,7 +123,7 @@ public sealed class HistoryForm : Form
         Func<HistoryCopyPlan, bool> copyToClipboard,
         string? downloadsRoot,
         Icon? icon = null,
-        Action? requestPlanRefresh = null,
+        Action? onRefreshEntitlement = null,
         Action<string>? log = null,
         ITrayActions? actions = null)
     {
@@ -132,7 +132,7 @@ public sealed class HistoryForm : Form
 
         _store = store;
         _copyToClipboard = copyToClipboard;
-        _requestPlanRefresh = requestPlanRefresh;
+        _requestPlanRefresh = onRefreshEntitlement;
         _log = log;
         _downloadsRoot = downloadsRoot;
         _actions = actions;
@@ -748,7 +748,7 @@ public sealed class HistoryForm : Form
             _thumbnails.Images.Clear();
             _rows.Clear();
 
-            foreach (var kind in new[] { ItemType.Text, ItemType.Image, ItemType.Video, ItemType.File })
+            foreach (var kind in new[] { ItemType.Text, ItemType.Link, ItemType.Image, ItemType.File })
             {
                 using var fallback = HistoryThumbnailImages.KindIcon(kind);
                 _thumbnails.Images.Add(HistoryListPresenter.KindIconKey(kind), fallback);

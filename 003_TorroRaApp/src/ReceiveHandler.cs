@@ -40,7 +40,7 @@ public sealed class ReceiveHandler
         TransferNotificationService notifications,
         OneShotContentSuppressor selfWrittenSuppressor,
         Func<string>? downloadsDirectory = null,
-        Action<HistoryEntry>? recordHistory = null)
+        Action<HistoryEntry>? onEntry = null)
     {
         _api = api;
         _credentials = credentials;
@@ -50,7 +50,7 @@ public sealed class ReceiveHandler
         // Defaults to the configured downloads folder. The delegate is evaluated per item, so a
         // changed setting applies to the next item.
         _downloadsDirectory = downloadsDirectory ?? (static () => AppConfig.DownloadsDirectory);
-        _recordHistory = recordHistory;
+        _recordHistory = onEntry;
     }
 
     /// <summary>

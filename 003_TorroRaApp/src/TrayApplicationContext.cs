@@ -187,7 +187,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         _ = _marshal.Handle;
 
         _store = new StateStore(AppConfig.StatePath, new DpapiSecretProtector(), FileLog.Write);
-        var firstRun = _store.HasSavedState;
+        var firstRun = !_store.HasSavedState;
         _state = _store.Load();
         // If registering launch at startup fails, the error is only logged and startup continues.
         try

@@ -129,7 +129,7 @@ public sealed partial class CapturePipeline
         return SubmitAsync(item, default, ct);
     }
 
-    public Task<CaptureOutcome> SubmitAsync(CaptureItem item, CaptureSubmitOptions options, CancellationToken ct)
+    public Task<CaptureOutcome> SubmitAsync(CaptureItem item, CaptureSubmitOptions options, CancellationToken ct = default)
     {
         // A locally rejected item is never submitted, so its suppression entry is consumed here
         // and the outcome returns synchronously without any network call.

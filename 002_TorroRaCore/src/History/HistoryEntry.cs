@@ -19,4 +19,9 @@ public sealed record HistoryEntry(
     string? Text = null,
     byte[]? ThumbnailJpeg = null,
     byte[]? ImageBytes = null,
-    HistoryImageState ImageState = HistoryImageState.None);
+    HistoryImageState ImageState = HistoryImageState.None,
+    string? SourcePath = null)
+{
+    /// <summary>A sent file's path is its source path.</summary>
+    public string? FilePath { get; init; } = FilePath ?? SourcePath;
+}

@@ -27,6 +27,7 @@ public enum HistoryImageState
     Oversize = TooLarge,
     InDatabase = Stored,
     Present = Stored,
+    Missing = None,
 }
 
 public static class HistoryImageStateExtensions

@@ -16,6 +16,8 @@ public enum NotificationDelivery
 {
     Balloon,
     Toast,
+    RequestedToast = Toast,
+    OnDemand = Balloon,
 }
 
 /// <summary>Action verbs carried by the notification model.</summary>

@@ -6,4 +6,4 @@ namespace TorroRa.Core.State;
 /// <remarks>
 /// <paramref name="ItemId"/> is kept as the server's opaque string, with no numeric parse.
 /// </remarks>
-public sealed record SentRecord(string ItemId, string Type, DateTimeOffset SentAt, bool Acked);
+public sealed record SentRecord(string ItemId, string Type, DateTimeOffset SentAt, bool Success);
