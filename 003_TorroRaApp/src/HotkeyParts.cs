@@ -21,7 +21,7 @@ internal sealed class Win32HotkeyRegistrar : NativeWindow, IHotkeyRegistrar
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
-    public Win32HotkeyRegistrar() => CreateHandle(new CreateParams());
+    public Win32HotkeyRegistrar() => CreateHandle(new CreateParams { Caption = "TorroRa" });
 
     public bool TryRegister(HotkeyCombination combination, Func<Task> onPressed)
     {
