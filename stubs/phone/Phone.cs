@@ -94,7 +94,7 @@ internal static class Program
         var key = Convert.FromBase64String(state.ItemKeyB64);
         using var http = RelayHttpClient.Create(state.RelayUrl).Client;
         var api = new RelayApiClient(http);
-        foreach (var listed in (await api.ListItemsAsync(100, state.PhoneSecret, CancellationToken.None)).Reverse())
+        foreach (var listed in await api.ListItemsSinceAsync(100, null, state.PhoneSecret, CancellationToken.None))
         {
             if (state.Seen.Contains(listed.ItemId)) continue;
             var item = await api.GetItemAsync(listed.ItemId, state.PhoneSecret, CancellationToken.None);

@@ -27,7 +27,7 @@ def now_iso():
 
 def metadata(item):
     keys = ("item_id", "type", "filename", "size_bytes", "created_at", "total_size_bytes", "chunked", "chunk_version", "chunk_count")
-    return {k: item.get(k) for k in keys}
+    return {k: bool(item.get(k)) if k == "chunked" else item.get(k) for k in keys}
 
 
 def push(secret, event):
@@ -64,6 +64,13 @@ class Relay(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def body(self):
+        if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
+            data = b""
+            while (size := int(self.rfile.readline().split(b";")[0], 16)):
+                data += self.rfile.read(size)
+                self.rfile.readline()
+            self.rfile.readline()
+            return data
         length = int(self.headers.get("Content-Length") or 0)
         return self.rfile.read(length) if length else b""
 
