@@ -5,6 +5,8 @@
  * calls exist. Toasts report themselves disabled and registration is refused, so the app falls
  * back to its tray balloons, as it does on a Windows without toasts. ToastArguments parses the
  * toolkit's "key=value;key=value" argument strings for real, since toast clicks are routed by them.
+ * The Share menu's types (ShareOperation, DataPackageView, StorageFile) exist only as shapes: outside
+ * a packaged Windows app no share activation arrives, so AppInstance reports none.
  */
 using System.Xml;
 
@@ -16,6 +18,65 @@ namespace Windows.ApplicationModel.Activation
         File = 3,
         ShareTarget = 5,
         ToastNotification = 1010,
+    }
+
+    public sealed class ShareTargetActivatedEventArgs(Windows.ApplicationModel.DataTransfer.ShareTarget.ShareOperation shareOperation)
+    {
+        public Windows.ApplicationModel.DataTransfer.ShareTarget.ShareOperation ShareOperation { get; } = shareOperation;
+    }
+}
+
+namespace Windows.ApplicationModel
+{
+    public static class AppInstance
+    {
+        public static object? GetActivatedEventArgs() => null;
+    }
+}
+
+namespace Windows.ApplicationModel.DataTransfer
+{
+    public static class StandardDataFormats
+    {
+        public static string StorageItems => "Shell IDList Array";
+        public static string Text => "Text";
+        public static string WebLink => "UniformResourceLocatorW";
+    }
+
+    public sealed class DataPackageView(IReadOnlyDictionary<string, object> data)
+    {
+        public bool Contains(string formatId) => data.ContainsKey(formatId);
+        public Task<IReadOnlyList<Windows.Storage.IStorageItem>> GetStorageItemsAsync() => Task.FromResult((IReadOnlyList<Windows.Storage.IStorageItem>)data[StandardDataFormats.StorageItems]);
+        public Task<string> GetTextAsync() => Task.FromResult((string)data[StandardDataFormats.Text]);
+        public Task<Uri> GetWebLinkAsync() => Task.FromResult((Uri)data[StandardDataFormats.WebLink]);
+    }
+}
+
+namespace Windows.ApplicationModel.DataTransfer.ShareTarget
+{
+    public sealed class ShareOperation(DataPackageView data)
+    {
+        public DataPackageView Data { get; } = data;
+        public void ReportStarted() { }
+        public void ReportDataRetrieved() { }
+        public void ReportCompleted() { }
+        public void ReportError(string value) { }
+    }
+}
+
+namespace Windows.Storage
+{
+    public interface IStorageItem
+    {
+        string Name { get; }
+        string Path { get; }
+    }
+
+    public sealed class StorageFile(string path) : IStorageItem
+    {
+        public string Name => System.IO.Path.GetFileName(Path);
+        public string Path { get; } = path;
+        public Task<Stream> OpenStreamForReadAsync() => Task.FromResult<Stream>(File.OpenRead(Path));
     }
 }
 
