@@ -1,5 +1,6 @@
+extern alias app;
 using System.Text;
-using TorroRa.App;
+using app::TorroRa.App;
 using TorroRa.Core.Capture;
 using TorroRa.Core.Crypto;
 using TorroRa.Core.History;
