@@ -47,8 +47,7 @@ internal sealed class Win32HotkeyRegistrar : NativeWindow, IHotkeyRegistrar
     public void Dispose()
     {
         Unregister();
-        // Mono's X11 DestroyWindow takes every window for a control's and throws on a plain NativeWindow.
-        if (Type.GetType("Mono.Runtime") is null) DestroyHandle(); else ReleaseHandle();
+        MessageWindow.Destroy(this);
     }
 }
 
