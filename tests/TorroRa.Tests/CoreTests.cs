@@ -143,7 +143,7 @@ public sealed class CoreTests : IDisposable
         public byte[] Unprotect(byte[] protectedBytes) => Protect(protectedBytes);
     }
 
-    private sealed class PngEncoder : IImageEncoder
+    internal sealed class PngEncoder : IImageEncoder
     {
         public EncodedImage Encode(byte[] rawImageBytes) => new(rawImageBytes, ItemImageFormat.Png);
         public byte[] EncodeThumbnail(byte[] rawImageBytes, int maxLongEdge, int jpegQuality) => rawImageBytes;
