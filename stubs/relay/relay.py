@@ -131,6 +131,7 @@ class Relay(BaseHTTPRequestHandler):
         if rest == ["preview"] and item:
             return self.reply(200, {"item_id": item_id, "type": item["type"], "filename": item["filename"], "preview_b64": item.get("preview_b64", "")})
         if rest == ["presign"]:
+            self.body()
             return self.reply(501, {"detail": "Presigned uploads are not offered here."})
         if rest == ["upload-state"] and upload and upload["owner"] == dev["id"]:
             confirmed = sorted(upload["chunks"])
