@@ -2,11 +2,11 @@
 """Stand-in for the TorroRa relay server, written from the desktop client's calls only.
 
 A small working relay on this machine: it keeps pairings, stores items and chunked uploads in
-memory, answers the account plan (the free plan; it grants nothing paid) and pushes "item" events
+memory (and in the --state file, when one is given, so a restarted relay still knows them), answers the account plan (the free plan; it grants nothing paid) and pushes "item" events
 to the recipient's WebSocket at /v1/ws. Presigned uploads are not offered (presign answers 501),
-so chunks go through the relay itself. Start: python3 stubs/relay/relay.py [--port 8787]
+so chunks go through the relay itself. Start: python3 stubs/relay/relay.py [--port 8787] [--state FILE]
 """
-import argparse, base64, hashlib, json, secrets, struct, threading, time, uuid
+import argparse, base64, hashlib, json, os, pickle, secrets, struct, threading, time, uuid
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlparse, parse_qs, unquote
@@ -18,6 +18,7 @@ ITEMS = {}        # item_id -> item dict
 UPLOADS = {}      # item_id -> chunked upload session
 SOCKETS = {}      # secret -> list of sockets
 CHUNK_BYTES = 8 * 1024 * 1024
+STATE_FILE = None
 FREE_PLAN = {"plan": "free", "max_item_bytes": 1048576, "max_pcs": 1}
 
 
@@ -79,8 +80,13 @@ class Relay(BaseHTTPRequestHandler):
         return DEVICES.get(auth[7:]) if auth.startswith("Bearer ") else None
 
     def do_GET(self): self.route("GET")
-    def do_POST(self): self.route("POST")
-    def do_PUT(self): self.route("PUT")
+    def do_POST(self): self.route("POST"); self.save()
+    def do_PUT(self): self.route("PUT"); self.save()
+
+    def save(self):
+        if STATE_FILE:
+            with LOCK, open(STATE_FILE, "wb") as file:
+                pickle.dump((DEVICES, PAIRINGS, ITEMS, UPLOADS), file)
 
     def route(self, method):
         url = urlparse(self.path)
@@ -209,6 +215,12 @@ class Relay(BaseHTTPRequestHandler):
 if __name__ == "__main__":
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--port", type=int, default=8787)
-    port = parser.parse_args().port
+    parser.add_argument("--state", help="file that keeps pairings, items and uploads across restarts")
+    args = parser.parse_args()
+    port, STATE_FILE = args.port, args.state
+    if STATE_FILE and os.path.exists(STATE_FILE):
+        with open(STATE_FILE, "rb") as file:
+            for table, saved in zip((DEVICES, PAIRINGS, ITEMS, UPLOADS), pickle.load(file)):
+                table.update(saved)
     print(f"relay stand-in listening on http://localhost:{port}", flush=True)
     ThreadingHTTPServer(("localhost", port), Relay).serve_forever()
