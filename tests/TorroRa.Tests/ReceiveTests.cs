@@ -55,6 +55,24 @@ public class ReceiveTests : IDisposable
         Assert.Empty(_history);
     }
 
+    [Fact]
+    public async Task After_a_received_text_a_text_copied_in_another_program_is_read()
+    {
+        _items["t"] = new ItemResponse("t", "text", null, 5, PocketCrypto.EncryptToWireBlob(Encoding.UTF8.GetBytes("phone"), _key, "t"), "2026-12-24T10:00:00Z");
+        await Handler().HandleAsync(new WsEvent("item", "t", "text"), CancellationToken.None);
+        System.Windows.Forms.Application.DoEvents(); // the tray app's message loop handles the write's X events
+        using (var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard") { RedirectStandardInput = true, UseShellExecute = false })!)
+        {
+            xclip.StandardInput.Write("desk");
+            xclip.StandardInput.Close();
+            xclip.WaitForExit();
+        }
+        Thread.Sleep(500); // xclip takes the clipboard from its background process
+        // The app reads again after an unavailable read, as TrayApplicationContext does.
+        var reads = Enumerable.Range(0, 2).Select(_ => ClipboardReader.ReadSnapshotWithStatus(() => { })).ToList();
+        Assert.Equal("desk", Encoding.UTF8.GetString(reads.Last().Snapshot.Item!.Content));
+    }
+
     private sealed class Notifier(List<NotificationContent> shown) : INotifier
     {
         public void Notify(NotificationContent content) => shown.Add(content);
