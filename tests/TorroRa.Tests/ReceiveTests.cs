@@ -28,8 +28,8 @@ public class ReceiveTests : IDisposable
             new OneShotContentSuppressor(), () => _downloads, _history.Add);
     }
 
-    private void Add(string id, string body, string? wireBody = null) =>
-        _items[id] = new ItemResponse(id, "file", "notes.txt", body.Length,
+    private void Add(string id, string body, string? wireBody = null, string type = "file") =>
+        _items[id] = new ItemResponse(id, type, "notes.txt", body.Length,
             wireBody ?? PocketCrypto.EncryptToWireBlob(Encoding.UTF8.GetBytes(body), _key, id), "2026-12-24T10:00:00Z");
 
     [Fact]
@@ -58,7 +58,7 @@ public class ReceiveTests : IDisposable
     [Fact]
     public async Task After_a_received_text_a_text_copied_in_another_program_is_read()
     {
-        _items["t"] = new ItemResponse("t", "text", null, 5, PocketCrypto.EncryptToWireBlob(Encoding.UTF8.GetBytes("phone"), _key, "t"), "2026-12-24T10:00:00Z");
+        Add("t", "phone", type: "text");
         await Handler().HandleAsync(new WsEvent("item", "t", "text"), CancellationToken.None);
         System.Windows.Forms.Application.DoEvents(); // the tray app's message loop handles the write's X events
         using (var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard") { RedirectStandardInput = true, UseShellExecute = false })!)
