@@ -2,7 +2,8 @@
 """Stand-in for the TorroRa relay server, written from the desktop client's calls only.
 
 A small working relay on this machine: it keeps pairings, stores items and chunked uploads in
-memory (and in the --state file, when one is given, so a restarted relay still knows them), answers the account plan (the free plan; it grants nothing paid) and pushes "item" events
+memory (and in the --state file, when one is given, so a restarted relay still knows them),
+answers the account plan (the free plan; it grants nothing paid) and pushes "item" events
 to the recipient's WebSocket at /v1/ws. Presigned uploads are not offered (presign answers 501),
 so chunks go through the relay itself. Start: python3 stubs/relay/relay.py [--port 8787] [--state FILE]
 """
