@@ -111,6 +111,7 @@ public sealed class ReceiveHandler
                 {
                     var data = new DataObject();
                     data.SetData(DataFormats.UnicodeText, false, text);
+                    data.SetData(DataFormats.Text, false, text);
                     // This Windows clipboard format asks clipboard history and monitoring tools to
                     // skip the content; its payload is a four-byte zero.
                     data.SetData("ExcludeClipboardContentFromMonitorProcessing", false,

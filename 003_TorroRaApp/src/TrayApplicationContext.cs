@@ -1896,6 +1896,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             {
                 case HistoryCopyKind.Text:
                     data.SetData(DataFormats.UnicodeText, autoConvert: false, plan.Text!);
+                    data.SetData(DataFormats.Text, autoConvert: false, plan.Text!);
                     break;
                 case HistoryCopyKind.File:
                     data.SetData(DataFormats.FileDrop, autoConvert: true, new[] { plan.FilePath! });

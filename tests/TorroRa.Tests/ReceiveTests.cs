@@ -56,21 +56,30 @@ public class ReceiveTests : IDisposable
     }
 
     [Fact]
-    public async Task After_a_received_text_a_text_copied_in_another_program_is_read()
+    public async Task A_received_text_pastes_as_itself_in_another_program_and_a_text_copied_there_after_it_is_read()
     {
         Add("t", "phone", type: "text");
         await Handler().HandleAsync(new WsEvent("item", "t", "text"), CancellationToken.None);
         System.Windows.Forms.Application.DoEvents(); // the tray app's message loop handles the write's X events
-        using (var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard") { RedirectStandardInput = true, UseShellExecute = false })!)
-        {
-            xclip.StandardInput.Write("desk");
-            xclip.StandardInput.Close();
-            xclip.WaitForExit();
-        }
+        var paste = Task.Run(() => Xclip("-o -selection clipboard", input: null));
+        while (!paste.IsCompleted) System.Windows.Forms.Application.DoEvents(); // the app answers xclip's request
+        Assert.Equal("phone", paste.Result);
+        Xclip("-selection clipboard", "desk");
         Thread.Sleep(500); // xclip takes the clipboard from its background process
         // The app reads again after an unavailable read, as TrayApplicationContext does.
         var reads = Enumerable.Range(0, 2).Select(_ => ClipboardReader.ReadSnapshotWithStatus(() => { })).ToList();
         Assert.Equal("desk", Encoding.UTF8.GetString(reads.Last().Snapshot.Item!.Content));
+    }
+
+    private static string Xclip(string arguments, string? input)
+    {
+        using var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", arguments)
+            { RedirectStandardInput = true, RedirectStandardOutput = input is null, UseShellExecute = false })!;
+        xclip.StandardInput.Write(input ?? "");
+        xclip.StandardInput.Close();
+        var output = input is null ? xclip.StandardOutput.ReadToEnd() : "";
+        xclip.WaitForExit();
+        return output;
     }
 
     private sealed class Notifier(List<NotificationContent> shown) : INotifier
