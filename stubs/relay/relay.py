@@ -223,5 +223,6 @@ if __name__ == "__main__":
         with open(STATE_FILE, "rb") as file:
             for table, saved in zip((DEVICES, PAIRINGS, ITEMS, UPLOADS), pickle.load(file)):
                 table.update(saved)
+    server = ThreadingHTTPServer(("localhost", port), Relay)
     print(f"relay stand-in listening on http://localhost:{port}", flush=True)
-    ThreadingHTTPServer(("localhost", port), Relay).serve_forever()
+    server.serve_forever()
