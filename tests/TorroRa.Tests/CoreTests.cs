@@ -121,6 +121,17 @@ public sealed class CoreTests : IDisposable
         await Pipeline(reloaded).FlushAsync(default);
         Assert.Empty(reloaded.Snapshot());
         Assert.Equal(outcome.ItemId, Assert.Single(_relay.Created).ItemId);
+
+        // A refusal whose JSON body is not an object still drops the head instead of blocking the queue.
+        _relay.FailWith = new RelayException(503, "{}");
+        Assert.Equal(CaptureOutcomeKind.Queued, (await Pipeline(reloaded).SubmitAsync(Text("refused"), CaptureSubmitOptions.ExplicitUserGesture, default)).Kind);
+        _relay.FailWith = new RelayException(400, "[]");
+        var flushing = Pipeline(reloaded);
+        var reported = new List<CaptureOutcome>();
+        flushing.RetryOutcome += reported.Add;
+        await flushing.FlushAsync(default);
+        Assert.Empty(reloaded.Snapshot());
+        Assert.Equal("The TorroRa service could not accept this item.", Assert.Single(reported).Detail);
     }
 
     [Fact]

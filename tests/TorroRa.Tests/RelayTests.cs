@@ -80,6 +80,8 @@ public class RelayTests : IDisposable
             var outcome = await pipeline.SubmitAsync(new CaptureItem(ItemType.File, [], source, bytes.Length), CaptureSubmitOptions.ExplicitUserGesture);
 
             Assert.Equal(CaptureOutcomeKind.Sent, outcome.Kind);
+            var listed = await new RelayApiClient(http).ListItemsAsync(10, session.Start.DesktopSecret, CancellationToken.None);
+            Assert.Equal(outcome.ItemId, Assert.Single(listed).ItemId);
             var received = Path.Combine(dir, "received");
             Directory.CreateDirectory(received);
             Phone(phoneState, "receive", received);

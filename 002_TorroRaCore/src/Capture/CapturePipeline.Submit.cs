@@ -138,7 +138,7 @@ public sealed partial class CapturePipeline
     {
         var source = ChunkedUploadSource.ForFile(item.SourcePath!);
         var itemId = ChunkedFileUploader.ResumableItemId(_uploadSessions, source, item.SizeBytes)
-                     ?? Guid.NewGuid().ToString("N");
+                     ?? Guid.NewGuid().ToString();
         var preview = await BuildPreviewAsync(item, context.ItemKey, itemId, ct).ConfigureAwait(false);
         try
         {

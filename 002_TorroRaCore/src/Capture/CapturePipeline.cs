@@ -345,8 +345,8 @@ public sealed partial class CapturePipeline
     }
 
     /// <summary>
-    /// Prefers a non-blank string "detail" from a JSON body; a non-JSON body or a missing or blank
-    /// detail falls back to the status code, e.g. 503 with an HTML body yields the unavailable
+    /// Prefers a non-blank string "detail" from a JSON object body; any other body or a missing or
+    /// blank detail falls back to the status code, e.g. 503 with an HTML body yields the unavailable
     /// message and 404 yields the generic one.
     /// </summary>
     private static string RelayFailureDetail(RelayException error)
@@ -354,7 +354,8 @@ public sealed partial class CapturePipeline
         try
         {
             using var document = JsonDocument.Parse(error.Body);
-            if (document.RootElement.TryGetProperty("detail", out var detail) &&
+            if (document.RootElement.ValueKind == JsonValueKind.Object &&
+                document.RootElement.TryGetProperty("detail", out var detail) &&
                 detail.ValueKind == JsonValueKind.String &&
                 !string.IsNullOrWhiteSpace(detail.GetString()))
             {

@@ -238,7 +238,7 @@ public static class PresignedTransferContract
         // produce cannot be uploaded to correctly, so the failure is named here instead.
         //
         // A response that says nothing about the algorithm is accepted as is.
-        if (!root.TryGetProperty("checksum_algorithm", out var algorithm) ||
+        if (!TryGet(root, ["checksum_algorithm"], out var algorithm) ||
             algorithm.ValueKind != JsonValueKind.String)
         {
             return;

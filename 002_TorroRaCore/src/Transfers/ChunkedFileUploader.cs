@@ -146,8 +146,8 @@ public sealed class ChunkedFileUploader
         // cost of a failed upload.
         var confirmed = new HashSet<int>();
 
-        // Without resume the tuple (null, true) takes the same path as a resume that found nothing
-        // usable.
+        // Without resume the tuple (null, true) takes the same path as a resume that found a
+        // saved session it could not use.
         var (session, resynced) = resume
             ? await ResumeAsync(source, totalSizeBytes, chunkCount, deviceSecret, confirmed, ct).ConfigureAwait(false)
             : (null, true);
@@ -164,9 +164,9 @@ public sealed class ChunkedFileUploader
         }
         else
         {
-            // Both ResumeAsync and the non-resume path hand back resynced as true together with a
-            // null session, so this branch begins under a newly generated item id and sends no
-            // preview.
+            // A first upload begins under the caller's item id with its preview; after a turned-down
+            // candidate or a changed chunk (resynced) it begins under a newly generated item id
+            // and sends no preview.
             var sessionItemId = resynced ? Guid.NewGuid().ToString() : itemId;
             var beginRequest = new BeginChunkedUploadRequest(
                 sessionItemId, "file", filename, totalSizeBytes, chunkCount,
@@ -468,8 +468,9 @@ public sealed class ChunkedFileUploader
             return (candidate, false);
         }
 
-        // Reached with no candidate, after a relay error, or after a mismatch.
-        return (null, true);
+        // Reached with no candidate, after a relay error, or after a mismatch; only a candidate
+        // that was turned down counts as resynced, since its item id is already the relay's.
+        return (null, candidates.Length > 0);
     }
 
     private ChunkedUploadSessionRecord? Remember(

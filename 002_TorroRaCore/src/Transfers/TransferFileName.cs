@@ -23,10 +23,11 @@ public static class TransferFileName
         // Trailing spaces and dots are then trimmed, so a name like ". ." ends up empty.
         var result = new string(filename.Select(ch => invalid.Contains(ch) || ch < 0x20 ? '_' : ch).ToArray()).TrimEnd(' ', '.');
         if (result.Length == 0) return string.Empty;
-        var extension = Path.GetExtension(result);
-        var baseName = Path.GetFileNameWithoutExtension(result);
-        // Only the part before the last dot is checked: "con.txt" becomes "con_.txt", while
-        // "con.tar.gz" is left as is.
+        var dot = result.IndexOf('.');
+        var extension = dot < 0 ? string.Empty : result.Substring(dot);
+        var baseName = dot < 0 ? result : result.Substring(0, dot);
+        // The part before the first dot is checked, as Windows does: "con.txt" becomes "con_.txt"
+        // and "con.tar.gz" becomes "con_.tar.gz".
         if (ReservedBaseNames.Contains(baseName))
             result = baseName + "_" + extension;
         return result;
