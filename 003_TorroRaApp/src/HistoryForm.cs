@@ -747,6 +747,9 @@ public sealed class HistoryForm : Form
             _list.Items.Clear();
             _thumbnails.Images.Clear();
             _rows.Clear();
+            // With its handle made, the list copies each bitmap it is given, so freeing them below
+            // leaves no row pointing at a disposed image even when the window was never shown.
+            _ = _thumbnails.Handle;
 
             foreach (var kind in new[] { ItemType.Text, ItemType.Link, ItemType.Image, ItemType.File })
             {

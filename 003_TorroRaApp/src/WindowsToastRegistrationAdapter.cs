@@ -162,10 +162,12 @@ public sealed class WindowsToastRegistrationAdapter : IToastRegistrationAdapter
         shortcut.ActivatorClsid == Guid.Parse(TorroRaToastIdentity.ActivatorClsid);
 
     /// <summary>
-    /// Holds one key under HKCU: the AppUserModelId entry named by the app's toast ID.
+    /// Holds the keys under HKCU that RegisterComActivator writes: the AppUserModelId entry named
+    /// by the app's toast ID and the COM server entry of the activator CLSID.
     /// </summary>
     internal static IReadOnlyList<string> ClassicRegistrationSubKeys { get; } = new[]
     {
         @"Software\Classes\AppUserModelId\" + TorroRaToastIdentity.AppUserModelId,
+        @"Software\Classes\CLSID\{" + TorroRaToastIdentity.ActivatorClsid + "}",
     };
 }

@@ -71,6 +71,36 @@ public class ReceiveTests : IDisposable
         Assert.Equal("desk", Encoding.UTF8.GetString(reads.Last().Snapshot.Item!.Content));
     }
 
+    [Fact]
+    public void A_history_window_loaded_while_hidden_draws_its_thumbnails_when_shown()
+    {
+        Directory.CreateDirectory(_downloads);
+        using var store = new SqliteHistoryStore(Path.Combine(_downloads, "history.db"), new DpapiBlobProtector());
+        using var jpeg = new MemoryStream();
+        using (var bitmap = new System.Drawing.Bitmap(40, 40)) bitmap.Save(jpeg, System.Drawing.Imaging.ImageFormat.Jpeg);
+        store.Upsert(new HistoryEntry("i", HistoryDirection.Received, "p", "Phone", TorroRa.Core.Model.ItemType.Image, "a.png", 3, DateTimeOffset.UtcNow, ThumbnailJpeg: jpeg.ToArray()));
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+        var errors = new List<Exception>();
+        System.Threading.ThreadExceptionEventHandler onError = (_, e) => errors.Add(e.Exception);
+        System.Windows.Forms.Application.ThreadException += onError;
+        try
+        {
+            using var form = new HistoryForm(store, HistoryAccess.Unlocked, _ => true, null);
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (form.BoundRows.Count == 0 && DateTime.UtcNow < until) System.Windows.Forms.Application.DoEvents();
+            form.Show();
+            System.Windows.Forms.Application.DoEvents();
+            Assert.Single(form.BoundRows);
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            System.Windows.Forms.Application.ThreadException -= onError;
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
     private static string Xclip(string arguments, string? input)
     {
         using var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", arguments)
