@@ -164,9 +164,9 @@ public sealed class ChunkedFileUploader
         }
         else
         {
-            // A first upload begins under the caller's item id with its preview; after a turned-down
-            // candidate or a changed chunk (resynced) it begins under a newly generated item id
-            // and sends no preview.
+            // A first upload begins under the caller's item id with its preview; after a
+            // turned-down candidate or a changed chunk (resynced) it begins under a newly
+            // generated item id and sends no preview.
             var sessionItemId = resynced ? Guid.NewGuid().ToString() : itemId;
             var beginRequest = new BeginChunkedUploadRequest(
                 sessionItemId, "file", filename, totalSizeBytes, chunkCount,
