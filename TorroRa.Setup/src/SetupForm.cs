@@ -7,7 +7,6 @@
  * `SetupExitCode` holds the result for the caller.
  */
 using System.Reflection;
-using System.IO.Compression;
 
 namespace TorroRa.Setup;
 
@@ -241,7 +240,7 @@ internal sealed class SetupForm : Form
             _closeButton.Visible = true;
             _closeButton.Focus();
             // With no arguments and no close request, the window stays open with the Close button.
-            // With any argument, for example a single one, it closes itself.
+            // With any argument it closes itself.
             if (_closeRequested || _userArguments.Count > 0)
             {
                 Close();
