@@ -133,20 +133,20 @@ public sealed class SqliteHistoryStore : IHistoryStore, IDisposable
     {
         ArgumentNullException.ThrowIfNull(entry);
         var text = HistoryRetention.CapText(entry.Text);
-        // A thumbnail that is empty or larger than 204800 bytes becomes null. On conflict,
+        // A thumbnail that is empty or larger than MaxThumbnailBytes becomes null. On conflict,
         // COALESCE then keeps any thumbnail already stored instead of clearing it.
-        var thumbnail = entry.ThumbnailJpeg is { Length: > 0 and <= 204800 }
+        var thumbnail = entry.ThumbnailJpeg is { Length: > 0 and <= HistoryRetention.MaxThumbnailBytes }
             ? entry.ThumbnailJpeg
             : null;
-        // Example: a 12,000,000-byte image exceeds 10485760, so oversize is true, image2 is null
+        // Example: a 12,000,000-byte image exceeds MaxImageBytes, so oversize is true, storedImage is null
         // and the state becomes Oversize with no image_cipher written.
         var oversize = entry.ImageBytes is { Length: > 0 } image
-            && image.Length > 10485760L;
-        var image2 = !oversize && entry.ImageBytes is { Length: > 0 } ? entry.ImageBytes : null;
+            && image.Length > HistoryRetention.MaxImageBytes;
+        var storedImage = !oversize && entry.ImageBytes is { Length: > 0 } ? entry.ImageBytes : null;
         // Precedence is Oversize first, then InDatabase when bytes will be stored, otherwise the
         // caller's own ImageState.
         var imageState = oversize ? HistoryImageState.Oversize
-            : image2 != null ? HistoryImageState.InDatabase
+            : storedImage != null ? HistoryImageState.InDatabase
             : entry.ImageState;
         // The bool result of Run is discarded; a failed write is only visible in the log.
         Run(connection =>
@@ -209,7 +209,7 @@ public sealed class SqliteHistoryStore : IHistoryStore, IDisposable
                 // previously stored text in place.
                 AddBlob(command, "@text_cipher", ProtectText(text));
                 AddBlob(command, "@thumbnail_cipher", Protect(thumbnail));
-                AddBlob(command, "@image_cipher", Protect(image2));
+                AddBlob(command, "@image_cipher", Protect(storedImage));
                 command.Parameters.AddWithValue("@image_state", imageState.ToWire());
                 command.ExecuteNonQuery();
             }
@@ -226,7 +226,7 @@ public sealed class SqliteHistoryStore : IHistoryStore, IDisposable
                     "    SELECT rowid FROM history_items\n" +
                     "    ORDER BY created_at_ticks DESC, rowid DESC\n" +
                     "    LIMIT -1 OFFSET @cap);";
-                command.Parameters.AddWithValue("@cap", 1000);
+                command.Parameters.AddWithValue("@cap", HistoryRetention.MaxRows);
                 command.ExecuteNonQuery();
             }
             transaction.Commit();
@@ -296,7 +296,7 @@ public sealed class SqliteHistoryStore : IHistoryStore, IDisposable
         // This throws to the caller rather than returning false, since it runs before Run.
         ArgumentNullException.ThrowIfNull(thumbnailJpeg);
         // Same size bounds as Upsert applies to thumbnails.
-        if (thumbnailJpeg.Length == 0 || thumbnailJpeg.Length > 204800)
+        if (thumbnailJpeg.Length == 0 || thumbnailJpeg.Length > HistoryRetention.MaxThumbnailBytes)
         {
             return false;
         }

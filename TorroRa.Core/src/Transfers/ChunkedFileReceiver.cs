@@ -128,7 +128,7 @@ public sealed class ChunkedFileReceiver
                             totalSizeBytes);
                         // Chunks are laid out at a fixed stride of 8388608 bytes, so chunk 2 lands
                         // at offset 16777216 no matter which order the downloads finish in.
-                        var plaintextOffset = index * 8388608L;
+                        var plaintextOffset = (long)index * ChunkedTransferProtocol.PlaintextChunkBytes;
                         lock (handle)
                         {
                             handle.Position = plaintextOffset;

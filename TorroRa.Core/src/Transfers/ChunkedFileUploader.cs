@@ -230,7 +230,7 @@ public sealed class ChunkedFileUploader
                         // against the hash recorded when it was sent: the source may have
                         // changed while we were off the network, and the server keeping the
                         // old bytes is not evidence they are still the bytes being offered now.
-                        verifyBuffer ??= new byte[8 * 1024 * 1024];
+                        verifyBuffer ??= new byte[ChunkedTransferProtocol.PlaintextChunkBytes];
                         // A slice of the shared 8 MiB buffer, sized to this chunk's plaintext so a
                         // shorter final chunk hashes only its own bytes.
                         var stored = verifyBuffer.AsMemory(0, plaintextLength);
@@ -261,7 +261,7 @@ public sealed class ChunkedFileUploader
                     var savedNonce = session?.NonceFor(index);
                     // A 24-byte random nonce is drawn only for chunks the session has no nonce
                     // recorded for.
-                    var nonce = savedNonce ?? RandomNumberGenerator.GetBytes(24);
+                    var nonce = savedNonce ?? RandomNumberGenerator.GetBytes(ChunkedTransferProtocol.NonceBytes);
                     // Sealing is bound to the item id, chunk index, chunk count and total size as
                     // well as the nonce, so the same plaintext under a different item id gives
                     // different wire bytes and a different checksum.
@@ -375,7 +375,7 @@ public sealed class ChunkedFileUploader
         }
 
         // Files of 10 MiB or less (10,485,760 bytes) never report a resumable id.
-        if (totalSizeBytes <= 10 * 1024 * 1024)
+        if (totalSizeBytes <= ChunkedTransferProtocol.LegacyMaxPlaintextBytes)
         {
             return null;
         }
