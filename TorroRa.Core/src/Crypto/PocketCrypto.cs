@@ -28,10 +28,10 @@ public static class PocketCrypto
 
     public static KeyPair GenerateKeyPair()
     {
-        var privateKey = new byte[ItemKeySize];
         var publicKey = new byte[ItemKeySize];
-        X25519.GenerateKeyPair(privateKey, publicKey);
-        return new KeyPair(privateKey, publicKey);
+        var privateKey = new byte[ItemKeySize];
+        X25519.GenerateKeyPair(publicKey, privateKey);
+        return new KeyPair(publicKey, privateKey);
     }
 
     public static byte[] ComputeSharedSecret(byte[] ownPrivateKey, byte[] peerPublicKey)

@@ -147,8 +147,8 @@ public sealed class StateStore
         using JsonDocument document = JsonDocument.Parse(json);
         // Settings are read a second time from the raw element so that a legacy MaxBytes key,
         // which OnDisk's typed Settings ignores, is honoured.
-        if (document.RootElement.TryGetProperty(nameof(OnDisk.Settings), out JsonElement maxSettings) && maxSettings.ValueKind == JsonValueKind.Object)
-            settings = Settings.FromStateJson(maxSettings);
+        if (document.RootElement.TryGetProperty(nameof(OnDisk.Settings), out JsonElement settingsElement) && settingsElement.ValueKind == JsonValueKind.Object)
+            settings = Settings.FromStateJson(settingsElement);
         // For example, a stored 1048576 with no marker becomes true and 3000000 becomes false. The
         // marker is written into the settings so the next Save persists it.
         if (settings.FollowPlanLimit is null)
