@@ -703,7 +703,7 @@ public sealed class HistoryForm : Form
             loaded = await Task.Run(
                 () =>
                 {
-                    var all = _store.List(1000);
+                    var all = _store.List(HistoryRetention.MaxRows);
                     var selected = HistoryListPresenter.Filter(all, filter, search);
                     var rows = HistoryListPresenter.BuildRows(
                         selected,

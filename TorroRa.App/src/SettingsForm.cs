@@ -102,7 +102,7 @@ public sealed class SettingsForm : Form
         _followPlanLimit.CheckedChanged += (_, _) => UpdateLimitControls();
         // Only user edits made while the plan limit is off reach _personalMaxBytes; for example,
         // 250.5 MB becomes 250,500,000 bytes, and anything above 2,000,000,000 bytes is capped.
-        _maxMb.ValueChanged += (_, _) => { if (!_updatingLimitDisplay && !_followPlanLimit.Checked) _personalMaxBytes = Math.Min((long)(_maxMb.Value * BytesPerMegabyte), 2_000_000_000L); };
+        _maxMb.ValueChanged += (_, _) => { if (!_updatingLimitDisplay && !_followPlanLimit.Checked) _personalMaxBytes = Math.Min((long)(_maxMb.Value * BytesPerMegabyte), Settings.ProMaxBytes); };
         // This runs after the checkbox and the handler are wired up, so the first display already
         // reflects the plan choice without changing _personalMaxBytes.
         UpdateLimitControls();

@@ -214,7 +214,7 @@ namespace TorroRa.App
             IReadOnlyList<IShareStorageFile> files,
             CancellationToken cancellationToken)
         {
-            if (files.Count > 100)
+            if (files.Count > ShareActivationLimits.MaximumFileCount)
             {
                 throw new InvalidDataException("Too many files were shared at once.");
             }
@@ -233,7 +233,7 @@ namespace TorroRa.App
                         "A shared file is larger than your current TorroRa limit.");
                 }
                 total = checked(total + size);
-                if (total > 2000000000L)
+                if (total > ShareActivationLimits.MaximumTotalStagedBytes)
                 {
                     throw new InvalidDataException("The shared files exceed TorroRa's staging limit.");
                 }
@@ -258,7 +258,7 @@ namespace TorroRa.App
                 var destinationPath = UniqueDestination(stagingDirectory, files[index].Name, paths.AsSpan(0, index));
                 // If 1,900,000,000 bytes are already copied and the item limit is 500,000,000, the
                 // copy limit is 100,000,000.
-                var remainingTotal = 2000000000L - actualTotal;
+                var remainingTotal = ShareActivationLimits.MaximumTotalStagedBytes - actualTotal;
                 var copyLimit = Math.Min(_maximumItemBytes, remainingTotal);
                 if (copyLimit < 0)
                 {
@@ -269,7 +269,7 @@ namespace TorroRa.App
                 // total.
                 var size = new FileInfo(destinationPath).Length;
                 actualTotal = checked(actualTotal + size);
-                if (size > _maximumItemBytes || actualTotal > 2000000000L)
+                if (size > _maximumItemBytes || actualTotal > ShareActivationLimits.MaximumTotalStagedBytes)
                 {
                     throw new ShareRejectionException(
                         new CaptureOutcome(CaptureOutcomeKind.RejectedTooLarge, null, size),
