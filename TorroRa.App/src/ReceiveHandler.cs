@@ -59,9 +59,9 @@ public sealed class ReceiveHandler
     /// </summary>
     public async Task HandleAsync(WsEvent evt, CancellationToken ct)
     {
-        var c = _credentials();
-        if (c is null) return; // not paired yet
-        await HandleWithCredentialsAsync(evt, c, ct);
+        var credentials = _credentials();
+        if (credentials is null) return; // not paired yet
+        await HandleWithCredentialsAsync(evt, credentials, ct);
     }
 
     /// <summary>
@@ -70,15 +70,15 @@ public sealed class ReceiveHandler
     /// </summary>
     public async Task<string> HandleAndGetCreatedAtAsync(WsEvent evt, CancellationToken ct)
     {
-        var c = _credentials()
+        var credentials = _credentials()
             ?? throw new InvalidOperationException("Cannot receive an item without paired desktop credentials.");
-        return await HandleWithCredentialsAsync(evt, c, ct);
+        return await HandleWithCredentialsAsync(evt, credentials, ct);
     }
 
-    private async Task<string> HandleWithCredentialsAsync(WsEvent evt, DeviceCredentials c, CancellationToken ct)
+    private async Task<string> HandleWithCredentialsAsync(WsEvent evt, DeviceCredentials credentials, CancellationToken ct)
     {
-        var item = await _api.GetItemAsync(evt.ItemId, c.DesktopSecret, ct);
-        var keyBytes = Convert.FromBase64String(c.ItemKeyB64);
+        var item = await _api.GetItemAsync(evt.ItemId, credentials.DesktopSecret, ct);
+        var keyBytes = Convert.FromBase64String(credentials.ItemKeyB64);
         var type = ItemTypeExtensions.FromWire(item.Type);
 
         if (item.Chunked)
@@ -87,10 +87,10 @@ public sealed class ReceiveHandler
             // missing, the item is rejected instead of falling back to the single-body path.
             if (_api is not IChunkedRelayApi chunkedApi) throw new InvalidOperationException("Relay client does not support chunk downloads.");
             if (type is not ItemType.File) throw new InvalidDataException("Chunked transfers must have file type metadata.");
-            var received = await new ChunkedFileReceiver(chunkedApi).ReceiveAsync(item, keyBytes, c.DesktopSecret, _downloadsDirectory(), ct);
+            var received = await new ChunkedFileReceiver(chunkedApi).ReceiveAsync(item, keyBytes, credentials.DesktopSecret, _downloadsDirectory(), ct);
             _runOnUi(() => _notifications.FileReceived(received.Path, false));
             FileLog.Write($"received chunked file -> {received.Path} ({received.SizeBytes} bytes)");
-            RecordReceived(item, c, type, Path.GetFileName(received.Path), received.SizeBytes, received.Path, text: null);
+            RecordReceived(item, credentials, type, Path.GetFileName(received.Path), received.SizeBytes, received.Path, text: null);
             return item.CreatedAt;
         }
 
@@ -132,7 +132,7 @@ public sealed class ReceiveHandler
                     _notifications.TextReceived(text);
                 });
                 FileLog.Write($"received {type} -> clipboard ({plaintext.Length} bytes)");
-                RecordReceived(item, c, type, filename: null, plaintext.Length, filePath: null, text);
+                RecordReceived(item, credentials, type, filename: null, plaintext.Length, filePath: null, text);
                 break;
 
             // Every non-text type, including images, is saved as a file; the image flag only
@@ -147,7 +147,7 @@ public sealed class ReceiveHandler
                 await File.WriteAllBytesAsync(dest, plaintext, ct);
                 _runOnUi(() => _notifications.FileReceived(dest, type == ItemType.Image));
                 FileLog.Write($"received {type} -> {dest} ({plaintext.Length} bytes)");
-                RecordReceived(item, c, type, Path.GetFileName(dest), plaintext.Length, dest, null);
+                RecordReceived(item, credentials, type, Path.GetFileName(dest), plaintext.Length, dest, null);
                 break;
         }
         return item.CreatedAt;
