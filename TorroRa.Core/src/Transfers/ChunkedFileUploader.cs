@@ -137,8 +137,8 @@ public sealed class ChunkedFileUploader
     {
         var chunkCount = ChunkedTransferProtocol.GetChunkCount(totalSizeBytes);
         // Rejects sizes and chunk counts the protocol does not allow before any relay call is
-        // made; the trailing 1 is the chunk version also sent in the begin request.
-        ChunkedTransferProtocol.ValidateChunkedManifest(totalSizeBytes, chunkCount, 1);
+        // made; the version is the chunk version also sent in the begin request.
+        ChunkedTransferProtocol.ValidateChunkedManifest(totalSizeBytes, chunkCount, ChunkedTransferProtocol.Version);
 
         // Chunks the relay already holds, when we are resuming a session it has not lost.
         // Each one still has to be read and checked against what was recorded for it.
@@ -170,7 +170,7 @@ public sealed class ChunkedFileUploader
             var sessionItemId = resynced ? Guid.NewGuid().ToString() : itemId;
             var beginRequest = new BeginChunkedUploadRequest(
                 sessionItemId, "file", filename, totalSizeBytes, chunkCount,
-                resynced ? null : previewB64, 1);
+                resynced ? null : previewB64, ChunkedTransferProtocol.Version);
             var begun = await _relay.BeginChunkedUploadAsync(beginRequest, deviceSecret, ct).ConfigureAwait(false);
             // Throws before any chunk is read if the relay's reply does not describe this exact
             // layout.
@@ -381,9 +381,9 @@ public sealed class ChunkedFileUploader
         }
 
         var chunkCount = ChunkedTransferProtocol.GetChunkCount(totalSizeBytes);
-        // Same lookup key as ResumeAsync, chunk version 1 included, so this predicts the session a
+        // Same lookup key as ResumeAsync, chunk version included, so this predicts the session a
         // resume would first consider.
-        var session = sessions.FindResumable(source, totalSizeBytes, chunkCount, 1);
+        var session = sessions.FindResumable(source, totalSizeBytes, chunkCount, ChunkedTransferProtocol.Version);
         return session?.ItemId;
     }
 
@@ -408,7 +408,7 @@ public sealed class ChunkedFileUploader
         // chunk count and version.
         var candidates = source is null
             ? Array.Empty<ChunkedUploadSessionRecord>()
-            : _sessions?.FindResumable(source, totalSizeBytes, chunkCount, 1) is { } found
+            : _sessions?.FindResumable(source, totalSizeBytes, chunkCount, ChunkedTransferProtocol.Version) is { } found
                 ? [found]
                 : Array.Empty<ChunkedUploadSessionRecord>();
 
@@ -434,7 +434,7 @@ public sealed class ChunkedFileUploader
                 || state.UploadSessionId != candidate.UploadSessionId
                 || state.TotalSizeBytes != candidate.TotalSizeBytes
                 || state.ChunkCount != candidate.ChunkCount
-                || state.ChunkPlaintextBytes != 8 * 1024 * 1024
+                || state.ChunkPlaintextBytes != ChunkedTransferProtocol.PlaintextChunkBytes
                 || state.ChunkVersion != candidate.ChunkVersion
                 || state.Kind != "file"
                 || state.Filename != candidate.Filename)
@@ -825,7 +825,7 @@ public sealed class ChunkedFileUploader
         // requires a usable upload session id.
         if (!string.Equals(request.ItemId, response.ItemId, StringComparison.Ordinal)
             || response.ChunkVersion != request.ChunkVersion
-            || response.ChunkPlaintextBytes != 8 * 1024 * 1024
+            || response.ChunkPlaintextBytes != ChunkedTransferProtocol.PlaintextChunkBytes
             || response.ChunkCount != request.ChunkCount
             || response.TotalSizeBytes != request.TotalSizeBytes
             || string.IsNullOrWhiteSpace(response.UploadSessionId))
