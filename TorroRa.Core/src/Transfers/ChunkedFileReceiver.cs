@@ -52,21 +52,18 @@ public sealed class ChunkedFileReceiver
         {
             throw new InvalidDataException("Item is not marked as chunked.");
         }
-        if (item.ChunkVersion is not { } chunkCountVersion)
+        if (item.ChunkVersion is not { } chunkVersion)
         {
             throw new InvalidDataException("Chunk version is missing.");
         }
-        var chunkVersion = chunkCountVersion;
-        if (item.ChunkCount is not { } chunkCountValue)
+        if (item.ChunkCount is not { } chunkCount)
         {
             throw new InvalidDataException("Chunk count is missing.");
         }
-        var chunkCount = chunkCountValue;
-        if (item.TotalSizeBytes is not { } totalSizeValue)
+        if (item.TotalSizeBytes is not { } totalSizeBytes)
         {
             throw new InvalidDataException("Total plaintext size is missing.");
         }
-        var totalSizeBytes = totalSizeValue;
         // The item size must agree with the manifest total, so a mismatch is rejected before any
         // directory or file is touched.
         if (item.SizeBytes != totalSizeBytes)
