@@ -13,5 +13,5 @@ namespace TorroRa.App;
 public sealed class TorroRaNotificationActivator : NotificationActivator
 {
     public override void OnActivated(string arguments, NotificationUserInput userInput, string appUserModelId)
-        => CommunityToolkitToastPresenter.Activate(arguments, "manifest");
+        => CommunityToolkitToastPresenter.Activate(arguments, CommunityToolkitToastPresenter.ManifestSource);
 }
