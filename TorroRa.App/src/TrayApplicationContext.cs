@@ -1195,7 +1195,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             Convert.FromBase64String(creds.ItemKeyB64),
             creds.DesktopSecret,
             _state.Settings,
-            maximumBytesOverride: _state.EffectiveMaxBytes);
+            MaximumItemBytes: _state.EffectiveMaxBytes);
     }
 
     /// <summary>

@@ -75,7 +75,7 @@ public class RelayTests : IDisposable
             var pipeline = new CapturePipeline(
                 new RelayApiClient(http), new DedupCache(), new RateLimiter(TimeProvider.System, TimeSpan.FromSeconds(1), null), new CoreTests.PngEncoder(),
                 new RetryQueue([]), new OneShotContentSuppressor(),
-                () => new CaptureContext(paired.ItemKey, session.Start.DesktopSecret, new Settings(), maximumBytesOverride: 64L * 1024 * 1024));
+                () => new CaptureContext(paired.ItemKey, session.Start.DesktopSecret, new Settings(), MaximumItemBytes: 64L * 1024 * 1024));
 
             var outcome = await pipeline.SubmitAsync(new CaptureItem(ItemType.File, [], source, bytes.Length), CaptureSubmitOptions.ExplicitUserGesture);
 

@@ -9,10 +9,8 @@ public sealed record CaptureContext(
     byte[] ItemKey,
     string DeviceSecret,
     State.Settings Settings,
-    long? maximumBytesOverride = null)
+    long? MaximumItemBytes = null)
 {
-    public long? MaximumItemBytes { get; } = maximumBytesOverride;
-
     /// <summary>The byte ceiling actually enforced for this capture.</summary>
     public long EffectiveMaxBytes => MaximumItemBytes ?? Settings.EffectiveMaxBytes();
 }
