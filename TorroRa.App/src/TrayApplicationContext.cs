@@ -525,7 +525,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             FileLog.Write("explicit file submit canceled");
             HandleOutcome(
-                new CaptureOutcome(CaptureOutcomeKind.Failure, Error: "Sending was canceled. Please try again."),
+                new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: "Sending was canceled. Please try again."),
                 CaptureOutcomeOrigin.ExplicitUserGesture);
             return false;
         }
@@ -533,7 +533,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             FileLog.Write($"explicit file submit error: {exception}");
             HandleOutcome(
-                new CaptureOutcome(CaptureOutcomeKind.Failure, Error: "TorroRa could not send this item. Please try again."),
+                new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: "TorroRa could not send this item. Please try again."),
                 CaptureOutcomeOrigin.ExplicitUserGesture);
             return false;
         }
@@ -677,7 +677,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             FileLog.Write($"send hotkey failed: {exception}");
             if (_suppressSendHotkeyFailureBalloon) return;
             HandleOutcome(
-                new CaptureOutcome(CaptureOutcomeKind.Failure, Error: exception.Message),
+                new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: exception.Message),
                 CaptureOutcomeOrigin.ExplicitUserGesture);
         });
     }
@@ -938,7 +938,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             FileLog.Write($"clipboard submit error: {exception}");
             HandleOutcome(
-                new CaptureOutcome(CaptureOutcomeKind.Failure, Error: "TorroRa could not send this item. Please try again."),
+                new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: "TorroRa could not send this item. Please try again."),
                 GetClipboardFailureOrigin(isCopyProbe, keyboardDoubleCopyCompleted));
         }
     }
@@ -1027,7 +1027,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         var error = status == ClipboardReadStatus.Unavailable
             ? "TorroRa could not read the clipboard. Please copy the item and try again."
             : "The clipboard does not contain anything TorroRa can send.";
-        return new CaptureOutcome(CaptureOutcomeKind.Failure, Error: error);
+        return new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: error);
     }
 
     /// <summary>

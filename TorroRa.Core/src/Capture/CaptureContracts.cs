@@ -22,8 +22,4 @@ public sealed record CaptureOutcome(
     CaptureOutcomeKind Kind,
     string? ItemId = null,
     long SizeBytes = 0,
-    string? Detail = null)
-{
-    /// <summary>An outcome with no item, carrying only its user-facing error text.</summary>
-    public CaptureOutcome(CaptureOutcomeKind Kind, string? Error) : this(Kind, null, 0, Error) { }
-}
+    string? Detail = null);
