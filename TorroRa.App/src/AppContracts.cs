@@ -9,7 +9,6 @@ namespace TorroRa.App;
 internal enum ClipboardReadStatus
 {
     Content,
-    Success = Content,
     Empty,
     Excluded,
     Unavailable,

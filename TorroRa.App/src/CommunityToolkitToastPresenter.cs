@@ -77,7 +77,7 @@ public sealed class CommunityToolkitToastPresenter : IToastPlatformAdapter
         }
 
         // The registration's identity mode decides which factory builds the notifier.
-        var notifier = _registration.IdentityMode == ToastIdentityMode.AppUserModelId
+        var notifier = _registration.IdentityMode == ToastIdentityMode.Packaged
             ? ToastNotificationManager.CreateToastNotifier()
             : DesktopNotificationManagerCompat.CreateToastNotifier();
 
@@ -107,7 +107,7 @@ public sealed class CommunityToolkitToastPresenter : IToastPlatformAdapter
         for (var attempt = 0; attempt < HistoryAttempts; attempt++)
         {
             bool found;
-            if (_registration.IdentityMode == ToastIdentityMode.AppUserModelId)
+            if (_registration.IdentityMode == ToastIdentityMode.Packaged)
             {
                 // A match needs both the tag and the TorroRa group.
                 found = ToastNotificationManager.History.GetHistory().Any(notification =>
@@ -577,10 +577,10 @@ public sealed class CommunityToolkitToastPresenter : IToastPlatformAdapter
             reason = rejection switch
             {
                 HistoryPathRejection.None => ToastDeclineReason.None,
-                HistoryPathRejection.OutsideDropFolder => ToastDeclineReason.OutsideDropFolder,
+                HistoryPathRejection.OutsideRoot => ToastDeclineReason.OutsideDropFolder,
                 HistoryPathRejection.NotPlainFile => ToastDeclineReason.NotPlainFile,
-                HistoryPathRejection.FileMissing => ToastDeclineReason.FileMissing,
-                HistoryPathRejection.ContainsLink => ToastDeclineReason.LinkOnPath,
+                HistoryPathRejection.Missing => ToastDeclineReason.FileMissing,
+                HistoryPathRejection.ReparsePoint => ToastDeclineReason.LinkOnPath,
                 _ => ToastDeclineReason.BadArguments,
             };
             return accepted;

@@ -79,7 +79,7 @@ internal sealed class SendHotkeyCoordinator(
                 return;
             }
             SendCompleted?.Invoke(content.Item is null
-                ? new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: "The clipboard does not contain anything TorroRa can send.")
+                ? new CaptureOutcome(CaptureOutcomeKind.Failed, Detail: "The clipboard does not contain anything TorroRa can send.")
                 : await pipeline.SubmitAsync(content.Item, CaptureSubmitOptions.ExplicitUserGesture));
         }
         catch (Exception ex)

@@ -158,7 +158,7 @@ public sealed class ReceiveHandler
         // History recording is optional. Its failures are logged and swallowed, so an item that
         // was already delivered is not reported as failed.
         if (_recordHistory is null) return;
-        try { _recordHistory(new HistoryEntry(item.ItemId, HistoryDirection.Received, credentials.DesktopDeviceId, credentials.PhoneName, type, filename, sizeBytes, ParseCreatedAt(item.CreatedAt), filePath, text, null, null, HistoryImageState.Missing)); }
+        try { _recordHistory(new HistoryEntry(item.ItemId, HistoryDirection.Received, credentials.DesktopDeviceId, credentials.PhoneName, type, filename, sizeBytes, ParseCreatedAt(item.CreatedAt), filePath, text, null, null, HistoryImageState.None)); }
         catch (Exception ex) { FileLog.Write("history: received row was not recorded " + ex.Message); }
     }
 

@@ -37,7 +37,7 @@ internal static class SecondaryInstanceFeedback
         {
             var registration = new ToastRegistrationCoordinator(new WindowsToastRegistrationAdapter()).EnsureRegistered();
             var result = new VerifyingToastNotificationPresenter(new CommunityToolkitToastPresenter(registration))
-                .TryShow(new NotificationContent(NotificationDelivery.RequestedToast, title, [message], NotificationSeverity.Failure));
+                .TryShow(new NotificationContent(NotificationDelivery.Toast, title, [message], NotificationSeverity.Error));
             FileLog.Write(result.HandedToPlatform
                 ? "send-to failure toast shown"
                 : "send-to failure toast unavailable: " + result.FailureReason);

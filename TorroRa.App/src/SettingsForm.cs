@@ -126,7 +126,7 @@ public sealed class SettingsForm : Form
     /// All three radio buttons are assigned; an unknown mode leaves none checked, and ReadSendMode
     /// then reports DoubleCopy.
     /// </summary>
-    public void SetSendMode(SendMode mode) { _doubleCopy.Checked = mode == SendMode.DoubleCopy; _sendEveryCopy.Checked = mode == SendMode.SendEveryCopy; _off.Checked = mode == SendMode.Off; }
+    public void SetSendMode(SendMode mode) { _doubleCopy.Checked = mode == SendMode.DoubleCopy; _sendEveryCopy.Checked = mode == SendMode.Everything; _off.Checked = mode == SendMode.Off; }
     public void SetPaused(bool paused) => _paused.Checked = paused;
     public void SetTextOnly(bool textOnly) => _textOnly.Checked = textOnly;
     public void SetPairedStatus(bool paired) { _isPaired = paired; _pairingStatusHeader.Text = _phoneText.PairingStatus(paired); _pairingStatusHeader.ForeColor = paired ? Color.ForestGreen : Color.DimGray; }
@@ -250,7 +250,7 @@ public sealed class SettingsForm : Form
     /// The order is SendEveryCopy, then Off, and otherwise DoubleCopy, which also covers the case
     /// where no button is checked.
     /// </summary>
-    private SendMode ReadSendMode() => _sendEveryCopy.Checked ? SendMode.SendEveryCopy : _off.Checked ? SendMode.Off : SendMode.DoubleCopy;
+    private SendMode ReadSendMode() => _sendEveryCopy.Checked ? SendMode.Everything : _off.Checked ? SendMode.Off : SendMode.DoubleCopy;
     /// <summary>
     /// An empty selection maps to SendShortcut.None.
     /// </summary>

@@ -113,7 +113,7 @@ namespace TorroRa.App
                 if (text is not null && Encoding.UTF8.GetByteCount(text) > _maximumItemBytes)
                 {
                     throw new ShareRejectionException(
-                        new CaptureOutcome(CaptureOutcomeKind.RejectedTooLarge, null, Encoding.UTF8.GetByteCount(text)),
+                        new CaptureOutcome(CaptureOutcomeKind.Oversize, null, Encoding.UTF8.GetByteCount(text)),
                         "The shared text is larger than your current TorroRa limit.");
                 }
 
@@ -173,7 +173,7 @@ namespace TorroRa.App
             }
             catch (ShareRejectionException rejection)
             {
-                // The rejection carries its own outcome, usually RejectedTooLarge with the
+                // The rejection carries its own outcome, usually Oversize with the
                 // offending size, and its message becomes the share error.
                 TryReportFeedback(rejection.Outcome);
                 TryReportError(operation, rejection.Message);
@@ -229,7 +229,7 @@ namespace TorroRa.App
                 if (size > _maximumItemBytes)
                 {
                     throw new ShareRejectionException(
-                        new CaptureOutcome(CaptureOutcomeKind.RejectedTooLarge, null, size),
+                        new CaptureOutcome(CaptureOutcomeKind.Oversize, null, size),
                         "A shared file is larger than your current TorroRa limit.");
                 }
                 total = checked(total + size);
@@ -272,7 +272,7 @@ namespace TorroRa.App
                 if (size > _maximumItemBytes || actualTotal > ShareActivationLimits.MaximumTotalStagedBytes)
                 {
                     throw new ShareRejectionException(
-                        new CaptureOutcome(CaptureOutcomeKind.RejectedTooLarge, null, size),
+                        new CaptureOutcome(CaptureOutcomeKind.Oversize, null, size),
                         "A shared file is larger than your current TorroRa limit.");
                 }
                 paths[index] = destinationPath;
@@ -420,7 +420,7 @@ namespace TorroRa.App
         /// break these bounds.
         /// </summary>
         public bool IsValid =>
-            Kind is CaptureOutcomeKind.Failed or CaptureOutcomeKind.RejectedTooLarge &&
+            Kind is CaptureOutcomeKind.Failed or CaptureOutcomeKind.Oversize &&
             SizeBytes >= 0 &&
             (Detail?.Length ?? 0) <= MaximumDetailLength;
 
@@ -431,7 +431,7 @@ namespace TorroRa.App
 
         public static SingleInstanceActivationFeedback FromOutcome(CaptureOutcome outcome)
         {
-            if (outcome.Kind is not (CaptureOutcomeKind.Failed or CaptureOutcomeKind.RejectedTooLarge))
+            if (outcome.Kind is not (CaptureOutcomeKind.Failed or CaptureOutcomeKind.Oversize))
             {
                 throw new ArgumentOutOfRangeException(
                     nameof(outcome),

@@ -307,7 +307,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             _marshal.BeginInvoke(() => HandleOutcome(
                 feedback.ToOutcome(),
-                CaptureOutcomeOrigin.ExplicitUserGesture));
+                CaptureOutcomeOrigin.ExplicitUser));
         }
         catch (InvalidOperationException) when (_marshal.IsDisposed)
         {
@@ -355,7 +355,7 @@ public sealed class TrayApplicationContext : ApplicationContext
                         MaximumShareItemBytes,
                         outcome => HandleOutcome(
                             outcome,
-                            CaptureOutcomeOrigin.ExplicitUserGesture))
+                            CaptureOutcomeOrigin.ExplicitUser))
                         .HandleAsync(
                             operation,
                             QueueExplicitActivationAsync,
@@ -469,7 +469,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             var outcomes = new List<CaptureOutcome>();
             var preparedFiles = PrepareFilePaths(
                 request.FilePaths,
-                CaptureOutcomeOrigin.ExplicitUserGesture);
+                CaptureOutcomeOrigin.ExplicitUser);
             outcomes.AddRange(preparedFiles.Outcomes);
 
             CaptureItem? textItem = null;
@@ -486,7 +486,7 @@ public sealed class TrayApplicationContext : ApplicationContext
                     // A rejected text item has ReleaseSuppression called for it and is reported,
                     // then dropped from the send.
                     _pipeline.ReleaseSuppression(textItem);
-                    HandleOutcome(preflight, CaptureOutcomeOrigin.ExplicitUserGesture);
+                    HandleOutcome(preflight, CaptureOutcomeOrigin.ExplicitUser);
                     outcomes.Add(preflight);
                     textItem = null;
                 }
@@ -516,7 +516,7 @@ public sealed class TrayApplicationContext : ApplicationContext
                     textItem,
                     CaptureSubmitOptions.ExplicitUserGesture,
                     cancellationToken);
-                HandleOutcome(outcome, CaptureOutcomeOrigin.ExplicitUserGesture);
+                HandleOutcome(outcome, CaptureOutcomeOrigin.ExplicitUser);
                 outcomes.Add(outcome);
             }
             return IsSuccessfulExplicitShare(outcomes);
@@ -525,16 +525,16 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             FileLog.Write("explicit file submit canceled");
             HandleOutcome(
-                new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: "Sending was canceled. Please try again."),
-                CaptureOutcomeOrigin.ExplicitUserGesture);
+                new CaptureOutcome(CaptureOutcomeKind.Failed, Detail: "Sending was canceled. Please try again."),
+                CaptureOutcomeOrigin.ExplicitUser);
             return false;
         }
         catch (Exception exception)
         {
             FileLog.Write($"explicit file submit error: {exception}");
             HandleOutcome(
-                new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: "TorroRa could not send this item. Please try again."),
-                CaptureOutcomeOrigin.ExplicitUserGesture);
+                new CaptureOutcome(CaptureOutcomeKind.Failed, Detail: "TorroRa could not send this item. Please try again."),
+                CaptureOutcomeOrigin.ExplicitUser);
             return false;
         }
         finally
@@ -663,7 +663,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     /// </summary>
     private void OnSendHotkeyCompleted(CaptureOutcome outcome)
     {
-        RunOnUi(() => HandleOutcome(outcome, CaptureOutcomeOrigin.ExplicitUserGesture));
+        RunOnUi(() => HandleOutcome(outcome, CaptureOutcomeOrigin.ExplicitUser));
     }
 
     /// <summary>
@@ -677,8 +677,8 @@ public sealed class TrayApplicationContext : ApplicationContext
             FileLog.Write($"send hotkey failed: {exception}");
             if (_suppressSendHotkeyFailureBalloon) return;
             HandleOutcome(
-                new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: exception.Message),
-                CaptureOutcomeOrigin.ExplicitUserGesture);
+                new CaptureOutcome(CaptureOutcomeKind.Failed, Detail: exception.Message),
+                CaptureOutcomeOrigin.ExplicitUser);
         });
     }
 
@@ -891,7 +891,7 @@ public sealed class TrayApplicationContext : ApplicationContext
                         _pasteChordMonitor.Snapshot));
                 if (emptyOutcome is not null)
                 {
-                    HandleOutcome(emptyOutcome, CaptureOutcomeOrigin.ExplicitUserGesture);
+                    HandleOutcome(emptyOutcome, CaptureOutcomeOrigin.ExplicitUser);
                 }
                 return;
             }
@@ -931,22 +931,22 @@ public sealed class TrayApplicationContext : ApplicationContext
                 outcome = await _clipboardCaptureCoordinator.SubmitAsync(item);
             }
             HandleOutcome(outcome, keyboardDoubleCopyCompleted
-                ? CaptureOutcomeOrigin.ExplicitUserGesture
-                : CaptureOutcomeOrigin.Automatic);
+                ? CaptureOutcomeOrigin.ExplicitUser
+                : CaptureOutcomeOrigin.PassiveClipboard);
         }
         catch (Exception exception)
         {
             FileLog.Write($"clipboard submit error: {exception}");
             HandleOutcome(
-                new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: "TorroRa could not send this item. Please try again."),
+                new CaptureOutcome(CaptureOutcomeKind.Failed, Detail: "TorroRa could not send this item. Please try again."),
                 GetClipboardFailureOrigin(isCopyProbe, keyboardDoubleCopyCompleted));
         }
     }
 
     /// <summary>
     /// Worked cases: keyboard-driven and not completed returns false, for example the first copy of
-    /// a pair. Files in AllCopies mode, not keyboard driven, return true. Files in DoubleCopy mode
-    /// with the monitor unavailable return false, because file sends outside AllCopies need a
+    /// a pair. Files in Everything mode, not keyboard driven, return true. Files in DoubleCopy mode
+    /// with the monitor unavailable return false, because file sends outside Everything need a
     /// completed gesture; text in that case returns true. When the result is false, any pending
     /// self-write entry matching the dropped content is consumed.
     /// </summary>
@@ -964,7 +964,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             && !keyboardDoubleCopyCompleted;
         var suppressExplicitFileSend = snapshot.FilePaths.Count > 0
             && !keyboardDoubleCopyCompleted
-            && sendMode != SendMode.AllCopies;
+            && sendMode != SendMode.Everything;
         if (!suppressPendingKeyboardGesture && !suppressExplicitFileSend)
         {
             return true;
@@ -1008,8 +1008,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         bool isCopyProbe,
         bool keyboardDoubleCopyCompleted)
         => isCopyProbe || keyboardDoubleCopyCompleted
-            ? CaptureOutcomeOrigin.ExplicitUserGesture
-            : CaptureOutcomeOrigin.Automatic;
+            ? CaptureOutcomeOrigin.ExplicitUser
+            : CaptureOutcomeOrigin.PassiveClipboard;
 
     /// <summary>
     /// Worked cases: Unavailable with an explicit gesture gives the "could not read" failure. Empty
@@ -1027,7 +1027,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         var error = status == ClipboardReadStatus.Unavailable
             ? "TorroRa could not read the clipboard. Please copy the item and try again."
             : "The clipboard does not contain anything TorroRa can send.";
-        return new CaptureOutcome(CaptureOutcomeKind.Failure, Detail: error);
+        return new CaptureOutcome(CaptureOutcomeKind.Failed, Detail: error);
     }
 
     /// <summary>
@@ -1071,7 +1071,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             var result = ClipboardReader.ReadSnapshotWithStatus(
                 _selfWrittenSuppressor.Clear);
-            if (result.Status is ClipboardReadStatus.Success or ClipboardReadStatus.Excluded
+            if (result.Status is ClipboardReadStatus.Content or ClipboardReadStatus.Excluded
                 || attempt == ClipboardReadAttempts)
             {
                 return result;
@@ -1091,8 +1091,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         CancellationToken cancellationToken = default)
     {
         var origin = keyboardDoubleCopyCompleted
-            ? CaptureOutcomeOrigin.ExplicitUserGesture
-            : CaptureOutcomeOrigin.Automatic;
+            ? CaptureOutcomeOrigin.ExplicitUser
+            : CaptureOutcomeOrigin.PassiveClipboard;
         var preparedBatch = PrepareFilePaths(paths, origin);
         var results = new List<CaptureOutcome>(preparedBatch.Outcomes);
         if (preparedBatch.Items.Count == 0)
@@ -1161,8 +1161,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         CancellationToken cancellationToken)
     {
         var origin = keyboardDoubleCopyCompleted
-            ? CaptureOutcomeOrigin.ExplicitUserGesture
-            : CaptureOutcomeOrigin.Automatic;
+            ? CaptureOutcomeOrigin.ExplicitUser
+            : CaptureOutcomeOrigin.PassiveClipboard;
         var results = new List<CaptureOutcome>(batch.Count);
         FileLog.Write($"clipboard captured type=file count={batch.Count}");
         // A completed keyboard gesture is an explicit send, so pass that
@@ -1238,7 +1238,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         _sendEveryCopyMenuItem = new ToolStripMenuItem("Send every copy")
         {
             CheckOnClick = true,
-            Checked = _state.Settings.SendMode == SendMode.AllCopies
+            Checked = _state.Settings.SendMode == SendMode.Everything
         };
         _sendEveryCopyMenuItem.CheckedChanged += (_, _) =>
         {
@@ -1292,7 +1292,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     /// </summary>
     private void ApplySendEveryCopy(bool sendEveryCopy)
     {
-        _state.Settings.SendMode = sendEveryCopy ? SendMode.AllCopies : SendMode.DoubleCopy;
+        _state.Settings.SendMode = sendEveryCopy ? SendMode.Everything : SendMode.DoubleCopy;
         _clipboardCaptureCoordinator.ResetGesture();
         _settingsForm?.SetSendMode(_state.Settings.SendMode);
         SaveState();
@@ -1436,7 +1436,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             }
             if (_sendEveryCopyMenuItem is not null)
             {
-                _sendEveryCopyMenuItem.Checked = _state.Settings.SendMode == SendMode.AllCopies;
+                _sendEveryCopyMenuItem.Checked = _state.Settings.SendMode == SendMode.Everything;
             }
         }
         finally
@@ -1711,7 +1711,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         state.LastReceivedCursor = null;
         state.ReceivedItemIds.Clear();
         return new NotificationContent(
-            NotificationDelivery.OnDemand,
+            NotificationDelivery.Balloon,
             "Pairing ended",
             ["TorroRa is no longer paired with your phone. Open the tray menu to pair again."],
             NotificationSeverity.Warning);
@@ -1759,7 +1759,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         }
         _historyRecorder.Record(new HistoryEntry(
             transfer.ItemId,
-            HistoryDirection.Outgoing,
+            HistoryDirection.Sent,
             credentials.DesktopDeviceId,
             credentials.PhoneName,
             type,
@@ -1770,7 +1770,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             Text: transfer.Text,
             ThumbnailJpeg: transfer.PreviewJpeg,
             ImageBytes: transfer.ImageBytes,
-            ImageState: HistoryImageState.Present));
+            ImageState: HistoryImageState.Stored));
         ReloadHistoryWindow();
     }
 
@@ -1953,9 +1953,9 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     private void OnRetryOutcome(CaptureOutcome outcome)
     {
-        // Retry results use the AutomaticRetry origin, so the router can treat them apart from
+        // Retry results use the Retry origin, so the router can treat them apart from
         // first attempts.
-        RunOnUi(() => HandleOutcome(outcome, CaptureOutcomeOrigin.AutomaticRetry));
+        RunOnUi(() => HandleOutcome(outcome, CaptureOutcomeOrigin.Retry));
     }
 
     /// <summary>
@@ -2091,7 +2091,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         var severity = icon switch
         {
             ToolTipIcon.Warning => NotificationSeverity.Warning,
-            ToolTipIcon.Error => NotificationSeverity.Failure,
+            ToolTipIcon.Error => NotificationSeverity.Error,
             _ => NotificationSeverity.Info
         };
         _notifier.Notify(NotificationContentBuilder.Balloon(title, message, severity));
@@ -2103,7 +2103,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     /// </summary>
     private void HandleOutcome(
         CaptureOutcome outcome,
-        CaptureOutcomeOrigin origin = CaptureOutcomeOrigin.Automatic)
+        CaptureOutcomeOrigin origin = CaptureOutcomeOrigin.PassiveClipboard)
     {
         FileLog.Write($"outcome={outcome.Kind} id={outcome.ItemId} size={outcome.SizeBytes}");
         var decision = CaptureOutcomeUxRouter.Route(
@@ -2220,7 +2220,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         public bool IsTextOnly => _context._state.Settings.TextOnly;
 
         public bool SendsEveryCopy =>
-            _context._state.Settings.SendMode == SendMode.AllCopies;
+            _context._state.Settings.SendMode == SendMode.Everything;
 
         public void Pair() => _context.OpenPairing();
 

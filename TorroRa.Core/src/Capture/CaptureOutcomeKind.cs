@@ -27,6 +27,4 @@ public enum CaptureOutcomeKind
     SkippedPasteEcho,
     /// <summary>A burst of near-identical clipboard changes.</summary>
     SkippedClipboardBurst,
-    Failure = Failed,
-    RejectedTooLarge = Oversize,
 }

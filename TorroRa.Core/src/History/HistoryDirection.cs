@@ -9,7 +9,6 @@ public enum HistoryDirection
 {
     Received,
     Sent,
-    Outgoing = Sent,
 }
 
 public static class HistoryDirectionExtensions

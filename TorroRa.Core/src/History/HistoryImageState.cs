@@ -24,10 +24,6 @@ public enum HistoryImageState
     None,
     Stored,
     TooLarge,
-    Oversize = TooLarge,
-    InDatabase = Stored,
-    Present = Stored,
-    Missing = None,
 }
 
 public static class HistoryImageStateExtensions

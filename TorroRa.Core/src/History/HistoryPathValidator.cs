@@ -28,9 +28,6 @@ public enum HistoryPathRejection
 
     /// <summary>The path names an alternate data stream rather than a plain file.</summary>
     NotPlainFile,
-    OutsideDropFolder = OutsideRoot,
-    FileMissing = Missing,
-    ContainsLink = ReparsePoint,
 }
 
 /// <summary>

@@ -138,15 +138,15 @@ public sealed class SqliteHistoryStore : IHistoryStore, IDisposable
         var thumbnail = entry.ThumbnailJpeg is { Length: > 0 and <= HistoryRetention.MaxThumbnailBytes }
             ? entry.ThumbnailJpeg
             : null;
-        // Example: a 12,000,000-byte image exceeds MaxImageBytes, so oversize is true, storedImage is null
-        // and the state becomes Oversize with no image_cipher written.
+        // Example: a 12,000,000-byte image exceeds MaxImageBytes, so oversize is true, storedImage
+        // is null and the state becomes TooLarge with no image_cipher written.
         var oversize = entry.ImageBytes is { Length: > 0 } image
             && image.Length > HistoryRetention.MaxImageBytes;
         var storedImage = !oversize && entry.ImageBytes is { Length: > 0 } ? entry.ImageBytes : null;
-        // Precedence is Oversize first, then InDatabase when bytes will be stored, otherwise the
+        // Precedence is TooLarge first, then Stored when bytes will be stored, otherwise the
         // caller's own ImageState.
-        var imageState = oversize ? HistoryImageState.Oversize
-            : storedImage != null ? HistoryImageState.InDatabase
+        var imageState = oversize ? HistoryImageState.TooLarge
+            : storedImage != null ? HistoryImageState.Stored
             : entry.ImageState;
         // The bool result of Run is discarded; a failed write is only visible in the log.
         Run(connection =>

@@ -29,7 +29,5 @@ public enum PresignedPutResult
 {
     Stored,
     AlreadyStored,
-    Written = Stored,
-    AlreadyPresent = AlreadyStored,
     Expired,
 }

@@ -9,8 +9,5 @@ public enum CaptureOutcomeOrigin
     PassiveClipboard,
     ExplicitUser,
     Retry,
-    Automatic = PassiveClipboard,
-    ExplicitUserGesture = ExplicitUser,
-    AutomaticRetry = Retry,
     Test,
 }

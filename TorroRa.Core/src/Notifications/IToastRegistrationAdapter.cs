@@ -9,7 +9,6 @@ public enum ToastIdentityMode
 {
     ClassicUnpackaged,
     Packaged,
-    AppUserModelId = Packaged,
 }
 
 /// <summary>

@@ -9,15 +9,12 @@ public enum NotificationSeverity
     Info,
     Warning,
     Error,
-    Failure = Error,
 }
 
 public enum NotificationDelivery
 {
     Balloon,
     Toast,
-    RequestedToast = Toast,
-    OnDemand = Balloon,
 }
 
 /// <summary>Action verbs carried by the notification model.</summary>

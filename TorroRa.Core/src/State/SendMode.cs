@@ -9,6 +9,4 @@ public enum SendMode
     DoubleCopy,
     Everything,
     Off,
-    AllCopies = Everything,
-    SendEveryCopy = Everything,
 }

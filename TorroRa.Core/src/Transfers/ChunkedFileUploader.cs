@@ -639,9 +639,9 @@ public sealed class ChunkedFileUploader
                 // presigned branch of SendBatchAsync.
                 var result = await _presigned!.PutPresignedChunkAsync(target, chunk.Wire, ct).ConfigureAwait(false);
 
-                // AlreadyPresent counts as success, so a PUT repeated after a lost response does
+                // AlreadyStored counts as success, so a PUT repeated after a lost response does
                 // not fail.
-                if (result is PresignedPutResult.Written or PresignedPutResult.AlreadyPresent)
+                if (result is PresignedPutResult.Stored or PresignedPutResult.AlreadyStored)
                 {
                     Confirm(session, chunk.Index);
                     advance(chunk.PlaintextLength);
